@@ -144,7 +144,7 @@ public partial class Worker : BackgroundService
 
         _logger.LogInformation("========================================");
         _logger.LogInformation("Taltedex Agent v{Version} (Windows) starting...", version);
-        _logger.LogInformation("Running as: {Identity}", System.Security.Principal.WindowsIdentity.GetCurrent().Name);
+        _logger.LogInformation("Running as: {Identity}", OperatingSystem.IsWindows() ? System.Security.Principal.WindowsIdentity.GetCurrent().Name : Environment.UserName);
         _logger.LogInformation("Data Path: {DataPath}", dataPath);
         _logger.LogInformation("========================================");
 

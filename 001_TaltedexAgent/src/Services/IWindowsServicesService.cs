@@ -1,4 +1,3 @@
-using Athena.Shared.Models;
 
 namespace Taltedex.Agent.Services;
 

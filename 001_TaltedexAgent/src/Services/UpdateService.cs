@@ -70,7 +70,7 @@ public class UpdateService : IUpdateService
         string url,
         string expectedHash,
         long expectedSize,
-        IProgress<(int percent, long bytesReceived)>? progress = null,
+        IProgress<(int Percentage, long BytesDownloaded)>? progress = null,
         CancellationToken cancellationToken = default)
     {
         _logger.LogInformation("Downloading update from {Url} (expected size: {Size} bytes)", url, expectedSize);

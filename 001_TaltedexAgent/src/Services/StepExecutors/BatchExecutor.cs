@@ -15,7 +15,7 @@ public class BatchExecutor : CommandBasedExecutor
 
     public override DeploymentStepType StepType => DeploymentStepType.Batch;
 
-    protected override (string processName, string arguments) GetProcessInfo(StepExecutionContext context)
+    protected override (string FileName, string Arguments) GetProcessInfo(StepExecutionContext context)
     {
         var step = context.Step;
 

@@ -25,7 +25,7 @@ public abstract class CommandBasedExecutor : IStepExecutor
     /// Returns the exit code whatever its value; a non-zero code is not an exception here, so
     /// callers must check it themselves. Cancellation still throws.
     /// </summary>
-    public async Task<(int ExitCode, string StandardOutput, string StandardError)> ExecuteAsync(
+    public async Task<(int exitCode, string output, string error)> ExecuteAsync(
         StepExecutionContext context,
         CancellationToken cancellationToken)
     {

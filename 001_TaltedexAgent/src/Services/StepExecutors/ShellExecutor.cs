@@ -15,7 +15,7 @@ public class ShellExecutor : CommandBasedExecutor
 
     public override DeploymentStepType StepType => DeploymentStepType.Shell;
 
-    protected override (string processName, string arguments) GetProcessInfo(StepExecutionContext context)
+    protected override (string FileName, string Arguments) GetProcessInfo(StepExecutionContext context)
     {
         var step = context.Step;
 
