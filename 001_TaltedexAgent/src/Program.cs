@@ -2,10 +2,11 @@ using Serilog;
 using Serilog.Core;
 using Serilog.Events;
 using Serilog.Settings.Configuration;
-using Taltedex.Agent;
 using Taltedex.Agent.Configuration;
 using Taltedex.Agent.Services;
 using Taltedex.Agent.Services.StepExecutors;
+
+namespace Taltedex.Agent;
 
 /// <summary>
 /// The agent's start: the host, its logging and every service the Worker needs.

@@ -94,7 +94,9 @@ public class CertificateManager
         {
             var state = LoadState();
             update(state);
-            File.WriteAllText(StatePath, JsonSerializer.Serialize(state, JsonOptions));
+            // Written aside and moved in, so a reader such as TaltedexCLI never sees a half-written file.
+            File.WriteAllText(StatePath + ".tmp", JsonSerializer.Serialize(state, JsonOptions));
+            File.Move(StatePath + ".tmp", StatePath, overwrite: true);
         }
     }
 
