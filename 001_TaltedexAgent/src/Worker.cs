@@ -275,7 +275,7 @@ public partial class Worker : BackgroundService
     /// Uses a shared lock to prevent multiple simultaneous inventory collections if
     /// several connections become active at the same time.
     /// </summary>
-    private async Task SendInitialInventoryToConnectionAsync(ServerConnection connection, CancellationToken cancellationToken)
+    private async Task SendInitialInventoryToConnectionAsync(ServerConnection connection, CancellationToken cancellationToken, InventoryContext? context = null)
     {
         // Try to acquire the inventory lock - wait if another collection is in progress
         var acquired = await _inventoryCollectionLock.WaitAsync(TimeSpan.FromSeconds(30), cancellationToken);
@@ -302,7 +302,7 @@ public partial class Worker : BackgroundService
                 WriteIndented = false
             };
 
-            await foreach (var (module, data) in _inventoryCollector.CollectInventoryStreamingAsync(null, cancellationToken))
+            await foreach (var (module, data) in _inventoryCollector.CollectInventoryStreamingAsync(context, cancellationToken))
             {
                 var jsonData = JsonSerializer.Serialize(data, jsonOptions);
 
