@@ -26,4 +26,20 @@ public class InventoryTests
         Assert.NotEmpty(modules["network"].GetProperty("ifaces").EnumerateArray());
         Assert.True(modules["metrics"].TryGetProperty("memoryUsagePercent", out _));
     }
+
+    [Fact]
+    public async Task Periodic_inventory_repeats_and_is_skipped_while_a_command_runs()
+    {
+        await using var h = await AgentHarness.StartAsync(new Dictionary<string, string?> { ["Agent:StatusUpdateIntervalSeconds"] = "1" });
+        await h.WaitForAsync(_ => h.Server.ReceivedMessages.Count(IsAgentInfo) >= 2);
+
+        var command = new ServerMessage { ExecuteCommand = new ExecuteCommandRequest { CommandId = "c1", CommandType = CommandType.Shell, Command = "sleep 4" } };
+        await h.SendAndWaitAsync(command, m => m.Acknowledge?.RequestId == command.MessageId);
+        await Task.Delay(500);
+        var duringCommand = h.Server.ReceivedMessages.Count(IsAgentInfo);
+        await h.WaitForAsync(m => m.CommandResult?.CommandId == "c1");
+
+        Assert.Equal(duringCommand, h.Server.ReceivedMessages.Count(IsAgentInfo));
+        await h.WaitForAsync(_ => h.Server.ReceivedMessages.Count(IsAgentInfo) > duringCommand);
+    }
 }
