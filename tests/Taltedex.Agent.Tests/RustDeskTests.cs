@@ -1,0 +1,71 @@
+namespace Taltedex.Agent.Tests;
+
+public class RustDeskTests
+{
+    // The agent looks for rustdesk.exe where the inventory does, a Windows path that is a folder
+    // of that name under the current directory here.
+    private static readonly string InstallFolder = Path.GetFullPath(@"C:\Program Files\RustDesk");
+
+    private static bool IsConfigRequest(AgentMessage m) => m.PayloadCase == AgentMessage.PayloadOneofCase.RustdeskConfigRequest;
+
+    private static Func<AgentMessage, bool> ResultOf(ServerMessage message)
+        => m => m.PayloadCase == AgentMessage.PayloadOneofCase.RustdeskResult && m.RustdeskResult.RequestId == message.MessageId;
+
+    private static void RemoveStandIn()
+    {
+        if (Directory.Exists(InstallFolder))
+            Directory.Delete(InstallFolder, recursive: true);
+    }
+
+    [Fact]
+    public async Task Config_request_response_update_and_password_reach_RustDesk_and_succeed()
+    {
+        RemoveStandIn();
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Taltedex.slnx")))
+            root = Path.GetDirectoryName(root)!;
+        Directory.CreateDirectory(InstallFolder);
+        File.Copy(Path.Combine(root, "stubs", "rustdesk", "rustdesk.exe"), Path.Combine(InstallFolder, "rustdesk.exe"));
+        try
+        {
+            await using var h = await AgentHarness.StartAsync();
+            await h.WaitForAsync(IsConfigRequest);
+
+            var response = new ServerMessage { RustdeskConfigResponse = new RustDeskConfigResponse
+                { Success = true, Settings = { ["custom-rendezvous-server"] = "rd.example" }, Password = "first" } };
+            var update = new ServerMessage { RustdeskConfigUpdate = new RustDeskConfigUpdateRequest { Settings = { ["relay-server"] = "relay.example" } } };
+            var password = new ServerMessage { SetRustDeskPassword = new SetRustDeskPasswordRequest { Password = "second one" } };
+            foreach (var message in new[] { response, update, password })
+            {
+                var result = (await h.SendAndWaitAsync(message, ResultOf(message))).RustdeskResult;
+                Assert.True(result.Success, result.Error);
+            }
+            var state = File.ReadAllLines(Path.Combine(InstallFolder, "stand-in-state.txt")).Where(l => !l.StartsWith("id="));
+            Assert.Equal(["option.custom-rendezvous-server=rd.example", "option.relay-server=relay.example", "password=second one"], state.Order());
+
+            // Configured now, so a restarted agent does not ask again.
+            var before = h.Server.ReceivedMessages.ToHashSet();
+            await h.StopAgentAsync();
+            await h.StartAgentAsync();
+            await Assert.ThrowsAsync<TimeoutException>(() => h.WaitForAsync(m => IsConfigRequest(m) && !before.Contains(m), TimeSpan.FromSeconds(3)));
+        }
+        finally
+        {
+            RemoveStandIn();
+        }
+    }
+
+    [Fact]
+    public async Task Without_RustDesk_requests_answer_not_installed_and_no_config_is_requested()
+    {
+        RemoveStandIn();
+        await using var h = await AgentHarness.StartAsync();
+
+        var password = new ServerMessage { SetRustDeskPassword = new SetRustDeskPasswordRequest { Password = "x" } };
+        var result = (await h.SendAndWaitAsync(password, ResultOf(password))).RustdeskResult;
+
+        Assert.False(result.Success);
+        Assert.Equal("RustDesk is not installed", result.Error);
+        Assert.DoesNotContain(h.Server.ReceivedMessages, IsConfigRequest);
+    }
+}
