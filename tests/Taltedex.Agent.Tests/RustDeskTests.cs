@@ -1,10 +1,11 @@
+using Taltedex.Agent.Services;
+
 namespace Taltedex.Agent.Tests;
 
 public class RustDeskTests
 {
-    // The agent looks for rustdesk.exe where the inventory does, a Windows path that is a folder
-    // of that name under the current directory here.
-    private static readonly string InstallFolder = Path.GetFullPath(@"C:\Program Files\RustDesk");
+    // A RustDesk folder under the current directory here, as Program Files is empty on Linux.
+    private static readonly string InstallFolder = Path.GetFullPath(RustDeskService.InstallPath);
 
     private static bool IsConfigRequest(AgentMessage m) => m.PayloadCase == AgentMessage.PayloadOneofCase.RustdeskConfigRequest;
 

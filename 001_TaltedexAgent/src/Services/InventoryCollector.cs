@@ -1363,7 +1363,7 @@ public class InventoryCollector : IInventoryCollector
 
         // Only this fixed install location is checked, so an install elsewhere reports as not
         // installed.
-        var installPath = @"C:\Program Files\RustDesk";
+        var installPath = RustDeskService.InstallPath;
         var exePath = Path.Combine(installPath, "rustdesk.exe");
 
         info.IsInstalled = File.Exists(exePath);

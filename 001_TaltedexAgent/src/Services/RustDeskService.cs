@@ -4,12 +4,15 @@ using CliWrap.Buffered;
 namespace Taltedex.Agent.Services;
 
 /// <summary>
-/// Runs rustdesk.exe from the install folder that InventoryCollector.CollectRustDesk checks.
+/// Runs rustdesk.exe from RustDesk's install folder.
 /// </summary>
 public class RustDeskService : IRustDeskService
 {
-    // The same fixed location as the inventory, so both agree on whether RustDesk is installed.
-    private const string InstallPath = @"C:\Program Files\RustDesk";
+    /// <summary>
+    /// RustDesk's install folder, which the inventory checks too. Program Files is empty on Linux,
+    /// so there it is a RustDesk folder under the current directory.
+    /// </summary>
+    public static readonly string InstallPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "RustDesk");
 
     // RustDesk keeps its ID/relay server under this option; without it the client is unconfigured.
     private const string RendezvousServerOption = "custom-rendezvous-server";
