@@ -56,14 +56,21 @@ public class RustDeskTests
         }
     }
 
-    [Fact]
-    public async Task Without_RustDesk_requests_answer_not_installed_and_no_config_is_requested()
+    public static TheoryData<ServerMessage> Requests => new()
+    {
+        new ServerMessage { SetRustDeskPassword = new SetRustDeskPasswordRequest { Password = "x" } },
+        new ServerMessage { RustdeskConfigUpdate = new RustDeskConfigUpdateRequest() },
+        new ServerMessage { RustdeskConfigResponse = new RustDeskConfigResponse { Success = true } },
+    };
+
+    [Theory]
+    [MemberData(nameof(Requests))]
+    public async Task Without_RustDesk_requests_answer_not_installed_and_no_config_is_requested(ServerMessage request)
     {
         RemoveStandIn();
         await using var h = await AgentHarness.StartAsync();
 
-        var password = new ServerMessage { SetRustDeskPassword = new SetRustDeskPasswordRequest { Password = "x" } };
-        var result = (await h.SendAndWaitAsync(password, ResultOf(password))).RustdeskResult;
+        var result = (await h.SendAndWaitAsync(request, ResultOf(request))).RustdeskResult;
 
         Assert.False(result.Success);
         Assert.Equal("RustDesk is not installed", result.Error);

@@ -44,6 +44,8 @@ public class RustDeskService : IRustDeskService
 
     public async Task<RustDeskOperationResult> ApplySettingsAsync(IDictionary<string, string> settings, CancellationToken cancellationToken = default)
     {
+        if (!IsInstalled())
+            return NotInstalled();
         foreach (var (key, value) in settings)
         {
             _logger.LogInformation("Setting RustDesk option {Key}", key);
@@ -57,7 +59,7 @@ public class RustDeskService : IRustDeskService
     private async Task<RustDeskOperationResult> ApplyAsync(string[] arguments, CancellationToken cancellationToken)
     {
         if (!IsInstalled())
-            return new RustDeskOperationResult { Success = false, Error = "RustDesk is not installed" };
+            return NotInstalled();
 
         try
         {
@@ -79,6 +81,8 @@ public class RustDeskService : IRustDeskService
             return new RustDeskOperationResult { Success = false, Error = ex.Message };
         }
     }
+
+    private static RustDeskOperationResult NotInstalled() => new() { Success = false, Error = "RustDesk is not installed" };
 
     private static async Task<BufferedCommandResult> RunAsync(string[] arguments, CancellationToken cancellationToken)
         => await Cli.Wrap(ExePath)
