@@ -8,7 +8,7 @@ namespace Taltedex.Agent.Handlers;
 /// </summary>
 public class FileBrowserListDirectoryHandler(IFileSystemService fileSystem, ILogger logger) : FileBrowserHandler(fileSystem, logger)
 {
-    protected override async Task<AgentMessage> RunAsync(ServerMessage message)
+    protected override async Task<AgentMessage> RespondAsync(ServerMessage message)
     {
         var path = message.FileBrowserListDirectory.Path;
         var response = new FileBrowserDirectoryResponse { RequestId = message.MessageId, Success = true, Path = path };
@@ -16,7 +16,7 @@ public class FileBrowserListDirectoryHandler(IFileSystemService fileSystem, ILog
         return new AgentMessage { FileBrowserDirectory = response };
     }
 
-    protected override AgentMessage Failed(ServerMessage message, string error) => new()
+    protected override AgentMessage Fail(ServerMessage message, string error) => new()
     {
         FileBrowserDirectory = new FileBrowserDirectoryResponse
         {

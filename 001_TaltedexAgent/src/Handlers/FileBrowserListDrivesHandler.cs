@@ -8,13 +8,13 @@ namespace Taltedex.Agent.Handlers;
 /// </summary>
 public class FileBrowserListDrivesHandler(IFileSystemService fileSystem, ILogger logger) : FileBrowserHandler(fileSystem, logger)
 {
-    protected override async Task<AgentMessage> RunAsync(ServerMessage message)
+    protected override async Task<AgentMessage> RespondAsync(ServerMessage message)
     {
         var response = new FileBrowserDrivesResponse { RequestId = message.MessageId, Success = true };
         response.Drives.AddRange(await FileSystem.ListDrivesAsync());
         return new AgentMessage { FileBrowserDrives = response };
     }
 
-    protected override AgentMessage Failed(ServerMessage message, string error) =>
+    protected override AgentMessage Fail(ServerMessage message, string error) =>
         new() { FileBrowserDrives = new FileBrowserDrivesResponse { RequestId = message.MessageId, Error = error } };
 }

@@ -9,13 +9,13 @@ namespace Taltedex.Agent.Handlers;
 public abstract class FileBrowserOperationHandler(IFileSystemService fileSystem, ILogger logger)
     : FileBrowserHandler(fileSystem, logger)
 {
-    protected override async Task<AgentMessage> RunAsync(ServerMessage message)
+    protected override async Task<AgentMessage> RespondAsync(ServerMessage message)
     {
         await ChangeAsync(message);
         return Answer(new FileBrowserOperationResponse { RequestId = message.MessageId, Success = true });
     }
 
-    protected override AgentMessage Failed(ServerMessage message, string error) =>
+    protected override AgentMessage Fail(ServerMessage message, string error) =>
         Answer(new FileBrowserOperationResponse { RequestId = message.MessageId, Error = error });
 
     protected abstract Task ChangeAsync(ServerMessage message);

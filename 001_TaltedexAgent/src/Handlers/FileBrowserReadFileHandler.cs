@@ -9,7 +9,7 @@ namespace Taltedex.Agent.Handlers;
 /// </summary>
 public class FileBrowserReadFileHandler(IFileSystemService fileSystem, ILogger logger) : FileBrowserHandler(fileSystem, logger)
 {
-    protected override async Task<AgentMessage> RunAsync(ServerMessage message)
+    protected override async Task<AgentMessage> RespondAsync(ServerMessage message)
     {
         var path = message.FileBrowserReadFile.Path;
         var content = await FileSystem.ReadFileAsync(path);
@@ -25,7 +25,7 @@ public class FileBrowserReadFileHandler(IFileSystemService fileSystem, ILogger l
         };
     }
 
-    protected override AgentMessage Failed(ServerMessage message, string error) => new()
+    protected override AgentMessage Fail(ServerMessage message, string error) => new()
     {
         FileBrowserFileContent = new FileBrowserFileContentResponse
         {

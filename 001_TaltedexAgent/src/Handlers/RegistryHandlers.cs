@@ -14,7 +14,7 @@ public sealed class RegistryGetSubKeysHandler(IRegistryService registry, ILogger
         return Respond(message.MessageId, await registry.GetSubKeysAsync(request.HiveName, request.KeyPath));
     }
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new RegistrySubKeysResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new RegistrySubKeysResult { Error = error });
 
     private static AgentMessage Respond(string requestId, RegistrySubKeysResult result) => new()
     {
@@ -39,7 +39,7 @@ public sealed class RegistryGetValuesHandler(IRegistryService registry, ILogger 
         return Respond(message.MessageId, await registry.GetValuesAsync(request.HiveName, request.KeyPath));
     }
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new RegistryValuesResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new RegistryValuesResult { Error = error });
 
     private static AgentMessage Respond(string requestId, RegistryValuesResult result) => new()
     {
@@ -65,7 +65,7 @@ public sealed class RegistrySetValueHandler(IRegistryService registry, ILogger l
             request.HiveName, request.KeyPath, request.ValueName, request.ValueType, request.ValueData));
     }
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new RegistryOperationResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new RegistryOperationResult { Error = error });
 
     private static AgentMessage Respond(string requestId, RegistryOperationResult result) =>
         new() { RegistrySetValueResult = RegistryMapping.ToResponse(requestId, result) };
@@ -82,7 +82,7 @@ public sealed class RegistryDeleteValueHandler(IRegistryService registry, ILogge
         return Respond(message.MessageId, await registry.DeleteValueAsync(request.HiveName, request.KeyPath, request.ValueName));
     }
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new RegistryOperationResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new RegistryOperationResult { Error = error });
 
     private static AgentMessage Respond(string requestId, RegistryOperationResult result) =>
         new() { RegistryDeleteValueResult = RegistryMapping.ToResponse(requestId, result) };
@@ -99,7 +99,7 @@ public sealed class RegistryCreateKeyHandler(IRegistryService registry, ILogger 
         return Respond(message.MessageId, await registry.CreateKeyAsync(request.HiveName, request.KeyPath));
     }
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new RegistryOperationResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new RegistryOperationResult { Error = error });
 
     private static AgentMessage Respond(string requestId, RegistryOperationResult result) =>
         new() { RegistryCreateKeyResult = RegistryMapping.ToResponse(requestId, result) };
@@ -116,7 +116,7 @@ public sealed class RegistryDeleteKeyHandler(IRegistryService registry, ILogger 
         return Respond(message.MessageId, await registry.DeleteKeyAsync(request.HiveName, request.KeyPath, request.Recursive));
     }
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new RegistryOperationResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new RegistryOperationResult { Error = error });
 
     private static AgentMessage Respond(string requestId, RegistryOperationResult result) =>
         new() { RegistryDeleteKeyResult = RegistryMapping.ToResponse(requestId, result) };
@@ -133,7 +133,7 @@ public sealed class RegistryExportKeyHandler(IRegistryService registry, ILogger 
         return Respond(message.MessageId, await registry.ExportKeyAsync(request.HiveName, request.KeyPath, request.IncludeSubkeys));
     }
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new RegistryExportResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new RegistryExportResult { Error = error });
 
     private static AgentMessage Respond(string requestId, RegistryExportResult result) => new()
     {
@@ -160,7 +160,7 @@ public sealed class RegistrySearchHandler(IRegistryService registry, ILogger log
             request.HiveName, request.StartKeyPath, request.SearchTerm, request.MaxResults));
     }
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new RegistrySearchResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new RegistrySearchResult { Error = error });
 
     private static AgentMessage Respond(string requestId, RegistrySearchResult result) => new()
     {

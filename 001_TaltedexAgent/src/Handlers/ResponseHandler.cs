@@ -21,7 +21,7 @@ public abstract class ResponseHandler(ILogger logger)
             catch (Exception ex)
             {
                 logger.LogError(ex, "[{ServerName}] {Handler} failed", connection.ServerName, GetType().Name);
-                response = Fail(message.MessageId, ex.Message);
+                response = Fail(message, ex.Message);
             }
             response.MessageId = Guid.NewGuid().ToString();
             response.Timestamp = DateTimeOffset.Now.ToUnixTimeMilliseconds();
@@ -38,5 +38,5 @@ public abstract class ResponseHandler(ILogger logger)
     protected abstract Task<AgentMessage> RespondAsync(ServerMessage message);
 
     /// <summary>The response that reports an error for the request.</summary>
-    protected abstract AgentMessage Fail(string requestId, string error);
+    protected abstract AgentMessage Fail(ServerMessage message, string error);
 }

@@ -7,25 +7,16 @@ namespace Taltedex.Agent.Handlers;
 /// Applies the RustDesk configuration the server sent in answer to the agent's config request:
 /// its settings, then its password when it has one.
 /// </summary>
-public class RustDeskConfigResponseHandler
+public class RustDeskConfigResponseHandler(IRustDeskService rustDeskService, ILogger logger) : RustDeskHandler(logger)
 {
-    private readonly IRustDeskService _rustDeskService;
-    private readonly ILogger _logger;
-
-    public RustDeskConfigResponseHandler(IRustDeskService rustDeskService, ILogger logger)
-    {
-        _rustDeskService = rustDeskService;
-        _logger = logger;
-    }
-
-    public async Task HandleAsync(ServerConnection connection, ServerMessage message)
+    protected override async Task<AgentMessage> RespondAsync(ServerMessage message)
     {
         var response = message.RustdeskConfigResponse;
         var result = response.Success
-            ? await _rustDeskService.ApplySettingsAsync(response.Settings)
+            ? await rustDeskService.ApplySettingsAsync(response.Settings)
             : new RustDeskOperationResult { Success = false, Error = $"Server sent no RustDesk configuration: {response.Error}" };
         if (result.Success && !string.IsNullOrEmpty(response.Password))
-            result = await _rustDeskService.SetPasswordAsync(response.Password);
-        await RustDeskResultSender.SendAsync(connection, message.MessageId, result, _logger);
+            result = await rustDeskService.SetPasswordAsync(response.Password);
+        return Respond(message.MessageId, result);
     }
 }

@@ -6,20 +6,8 @@ namespace Taltedex.Agent.Handlers;
 /// <summary>
 /// Applies the RustDesk settings the server pushed.
 /// </summary>
-public class RustDeskConfigUpdateHandler
+public class RustDeskConfigUpdateHandler(IRustDeskService rustDeskService, ILogger logger) : RustDeskHandler(logger)
 {
-    private readonly IRustDeskService _rustDeskService;
-    private readonly ILogger _logger;
-
-    public RustDeskConfigUpdateHandler(IRustDeskService rustDeskService, ILogger logger)
-    {
-        _rustDeskService = rustDeskService;
-        _logger = logger;
-    }
-
-    public async Task HandleAsync(ServerConnection connection, ServerMessage message)
-    {
-        var result = await _rustDeskService.ApplySettingsAsync(message.RustdeskConfigUpdate.Settings);
-        await RustDeskResultSender.SendAsync(connection, message.MessageId, result, _logger);
-    }
+    protected override async Task<AgentMessage> RespondAsync(ServerMessage message)
+        => Respond(message.MessageId, await rustDeskService.ApplySettingsAsync(message.RustdeskConfigUpdate.Settings));
 }

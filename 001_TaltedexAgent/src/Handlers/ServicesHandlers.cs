@@ -11,7 +11,7 @@ public sealed class ServicesGetListHandler(IWindowsServicesService services, ILo
     protected override async Task<AgentMessage> RespondAsync(ServerMessage message) =>
         Respond(message.MessageId, await services.GetServicesListAsync(message.ServicesGetList.Filter));
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new ServicesListResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new ServicesListResult { Error = error });
 
     private static AgentMessage Respond(string requestId, ServicesListResult result) => new()
     {
@@ -42,7 +42,7 @@ public sealed class ServicesGetDetailsHandler(IWindowsServicesService services, 
     protected override async Task<AgentMessage> RespondAsync(ServerMessage message) =>
         Respond(message.MessageId, await services.GetServiceDetailsAsync(message.ServicesGetDetails.ServiceName));
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new ServiceDetailsResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new ServiceDetailsResult { Error = error });
 
     private static AgentMessage Respond(string requestId, ServiceDetailsResult result) => new()
     {
@@ -94,7 +94,7 @@ public sealed class ServicesControlHandler(IWindowsServicesService services, ILo
         return Respond(message.MessageId, result);
     }
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new ServiceOperationResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new ServiceOperationResult { Error = error });
 
     private static AgentMessage Respond(string requestId, ServiceOperationResult result) =>
         new() { ServicesControlResult = ServicesMapping.ToResponse(requestId, result) };
@@ -111,7 +111,7 @@ public sealed class ServicesSetStartupTypeHandler(IWindowsServicesService servic
         return Respond(message.MessageId, await services.SetStartupTypeAsync(request.ServiceName, request.StartupType));
     }
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new ServiceOperationResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new ServiceOperationResult { Error = error });
 
     private static AgentMessage Respond(string requestId, ServiceOperationResult result) =>
         new() { ServicesSetStartupTypeResult = ServicesMapping.ToResponse(requestId, result) };
@@ -125,7 +125,7 @@ public sealed class ServicesGetRecoveryHandler(IWindowsServicesService services,
     protected override async Task<AgentMessage> RespondAsync(ServerMessage message) =>
         Respond(message.MessageId, await services.GetRecoveryOptionsAsync(message.ServicesGetRecovery.ServiceName));
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new ServiceRecoveryResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new ServiceRecoveryResult { Error = error });
 
     private static AgentMessage Respond(string requestId, ServiceRecoveryResult result) => new()
     {
@@ -171,7 +171,7 @@ public sealed class ServicesSetRecoveryHandler(IWindowsServicesService services,
         return Respond(message.MessageId, await services.SetRecoveryOptionsAsync(request.ServiceName, options));
     }
 
-    protected override AgentMessage Fail(string requestId, string error) => Respond(requestId, new ServiceOperationResult { Error = error });
+    protected override AgentMessage Fail(ServerMessage message, string error) => Respond(message.MessageId, new ServiceOperationResult { Error = error });
 
     private static AgentMessage Respond(string requestId, ServiceOperationResult result) =>
         new() { ServicesSetRecoveryResult = ServicesMapping.ToResponse(requestId, result) };
