@@ -30,6 +30,8 @@ public class DeploymentManifestStep
     public string? Command { get; set; }
     public string? WorkingDirectory { get; set; }
     public string? ServiceName { get; set; }
+    // The folder CopyFiles copies FileName into.
+    public string? DestinationPath { get; set; }
     public int WaitSeconds { get; set; }
 }
 

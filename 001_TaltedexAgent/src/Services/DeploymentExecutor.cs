@@ -577,6 +577,7 @@ public class DeploymentExecutor : IDeploymentExecutor
             StepId = step.Id,
             StepName = step.Name,
             StepOrder = step.StepOrder,
+            StepType = step.StepType,
             StartedAt = DateTime.Now
         };
 

@@ -72,6 +72,7 @@ public class StepExecutionResult
     public string StepId { get; set; } = string.Empty;
     public string StepName { get; set; } = string.Empty;
     public int StepOrder { get; set; }
+    public Models.DeploymentStepType StepType { get; set; }
     public DeploymentExecutionStatus Status { get; set; }
     public bool Skipped { get; set; }
     public string? SkipReason { get; set; }
@@ -100,5 +101,7 @@ public class DeploymentExecutionResult
 
     public string? Output => string.Join("\n", StepResults.Select(s => s.Output).Where(o => !string.IsNullOrEmpty(o)));
 
-    public bool RestartPending { get; set; }
+    // A Reboot step that ran and completed has scheduled a restart.
+    public bool RestartPending => StepResults.Any(s => s.StepType == Models.DeploymentStepType.Reboot
+        && !s.Skipped && s.Status == DeploymentExecutionStatus.Completed);
 }
