@@ -50,7 +50,9 @@ public class DeploymentExecutor : IDeploymentExecutor
             StartedAt = DateTime.Now
         };
 
-        var deploymentPath = Path.Combine(DeploymentsBasePath, request.DeploymentId);
+        // Full, because the steps run in this folder and resolve their files inside it; the Windows
+        // base is a relative name elsewhere.
+        var deploymentPath = Path.GetFullPath(Path.Combine(DeploymentsBasePath, request.DeploymentId));
         var bundlePath = Path.Combine(deploymentPath, "bundle.zip");
 
         _logger.LogInformation("Deployment {DeploymentId} ({PackageName}): DeploymentPath={Path}",
