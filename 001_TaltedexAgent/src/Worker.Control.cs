@@ -28,7 +28,6 @@ public partial class Worker
     {
         connection.CertificateManager.UpdateState(state =>
         {
-            state.ServerConfig ??= new Dictionary<string, string>();
             foreach (var (key, value) in message.ConfigUpdate.Settings)
                 state.ServerConfig[key] = value;
         });

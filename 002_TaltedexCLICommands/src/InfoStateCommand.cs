@@ -69,8 +69,9 @@ public class InfoStateCommand : Command<InfoStateCommand.Settings>
 
         AnsiConsole.Write(table);
 
-        // Overrides are listed only when at least one key exists; a null ServerConfig lists none.
-        if (state.ServerConfig?.Count > 0)
+        // Overrides are listed only when at least one key exists. The state's ServerConfig must be
+        // non-null.
+        if (state.ServerConfig.Count > 0)
         {
             AnsiConsole.WriteLine();
             AnsiConsole.MarkupLine("[bold]Server Configuration Overrides[/]");

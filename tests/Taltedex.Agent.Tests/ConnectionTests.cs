@@ -48,7 +48,7 @@ public class ConnectionTests
 
         var config = new ServerMessage { ConfigUpdate = new ConfigUpdateRequest { Settings = { ["HeartbeatIntervalSeconds"] = "15" } } };
         Assert.True((await h.SendAndWaitAsync(config, AckOf(config))).Acknowledge.Success);
-        Assert.Equal("15", ReadState(h).ServerConfig!["HeartbeatIntervalSeconds"]);
+        Assert.Equal("15", ReadState(h).ServerConfig["HeartbeatIntervalSeconds"]);
 
         var logLevel = new ServerMessage { SetLogLevel = new SetLogLevelRequest { Level = "Warning" } };
         Assert.True((await h.SendAndWaitAsync(logLevel, AckOf(logLevel))).Acknowledge.Success);

@@ -10,5 +10,5 @@ public class AgentState
     public DateTime? CertificateExpiresAt { get; set; }
     public DateTime? LastHeartbeat { get; set; }
     public DateTime? LastRenewal { get; set; }
-    public Dictionary<string, string>? ServerConfig { get; set; }
+    public Dictionary<string, string> ServerConfig { get; set; } = new();
 }
