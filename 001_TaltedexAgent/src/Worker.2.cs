@@ -422,6 +422,8 @@ public partial class Worker : BackgroundService
 
         // Create a cancellation token for this deployment
         var deployCts = new CancellationTokenSource();
+        // Its start tells a timeout from a server's cancel of the same token
+        var deployStarted = Environment.TickCount64;
 
         // If deployment has a timeout, set up automatic cancellation
         if (request.TimeoutSeconds > 0)
@@ -547,10 +549,10 @@ public partial class Worker : BackgroundService
         }
         catch (OperationCanceledException)
         {
-            // The result counts as a timeout only if a timeout was configured and the token fired.
+            // The result counts as a timeout only if a timeout was configured and its time ran out.
             // Otherwise it is reported as a plain cancel.
-            var cancelReason = request.TimeoutSeconds > 0 && deployCts.IsCancellationRequested
-                ? $"Deployment timed out after {request.TimeoutSeconds / 60} minutes"
+            var cancelReason = request.TimeoutSeconds > 0 && Environment.TickCount64 - deployStarted >= request.TimeoutSeconds * 1000L
+                ? $"Deployment timed out after {request.TimeoutSeconds} seconds"
                 : "Deployment was cancelled";
 
             _logger.LogWarning("[{ServerName}] Deployment {DeploymentId}: {Reason}",
@@ -558,7 +560,7 @@ public partial class Worker : BackgroundService
 
             // This repeats the test used for cancelReason, so the status and the error text always
             // agree.
-            var timedOut = request.TimeoutSeconds > 0 && deployCts.IsCancellationRequested;
+            var timedOut = request.TimeoutSeconds > 0 && Environment.TickCount64 - deployStarted >= request.TimeoutSeconds * 1000L;
             var cancelResult = new AgentMessage
             {
                 MessageId = Guid.NewGuid().ToString(),

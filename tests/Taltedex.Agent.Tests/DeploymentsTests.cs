@@ -108,14 +108,32 @@ public class DeploymentsTests
     }
 
     [Fact]
-    public async Task StreamedBundleWithAWrongHash_Fails_WithTheMismatch()
+    public async Task StreamedBundleWithAWrongHash_Fails_WithTheMismatch_AndAnEntryOutsideItsFolder_IsNotWritten()
     {
         await using var h = await AgentHarness.StartAsync();
 
         var result = await ResultAsync(h, await StreamAsync(h, Bundle([Shell("true")]), hash: new string('0', 64)));
+        var outside = await ResultAsync(h, await StreamAsync(h, Bundle([Shell("true")], ("../outside.txt", "A"))));
 
         Assert.Equal(TaskStatus.Failed, result.Status);
         Assert.Contains("hash mismatch", result.Error);
+        Assert.Equal(TaskStatus.Failed, outside.Status);
+        Assert.Contains("outside the deployment folder", outside.Error);
+        Assert.False(File.Exists(Path.GetFullPath(Path.Combine(@"C:\ProgramData\Taltedex\Deployments", "outside.txt"))));
+    }
+
+    [Fact]
+    public async Task ShellStep_QuotesInItsCommandOrArguments_ReachBashWhole()
+    {
+        await using var h = await AgentHarness.StartAsync();
+        var script = new DeploymentManifestStep { Id = "s", Name = "s", StepType = DeploymentStepType.Shell, FileName = "echo.sh", Arguments = "\"one two\"" };
+
+        var id = await StreamAsync(h, Bundle([Shell("echo \"a  b\""), script], ("echo.sh", "#!/bin/bash\necho \"[$1]\"\n")));
+        var result = await ResultAsync(h, id);
+
+        Assert.Equal(TaskStatus.Completed, result.Status);
+        Assert.Contains("a  b", result.Output);
+        Assert.Contains("[one two]", result.Output);
     }
 
     [Theory]

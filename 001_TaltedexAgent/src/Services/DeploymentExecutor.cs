@@ -335,7 +335,12 @@ public class DeploymentExecutor : IDeploymentExecutor
                 continue; // Skip directories
             }
 
-            var destinationPath = Path.Combine(deploymentPath, entry.FullName);
+            var destinationPath = Path.GetFullPath(Path.Combine(deploymentPath, entry.FullName));
+            // Every entry stays inside the deployment folder
+            if (!destinationPath.StartsWith(deploymentPath + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+            {
+                throw new IOException($"Bundle entry '{entry.FullName}' lies outside the deployment folder");
+            }
             var destinationDir = Path.GetDirectoryName(destinationPath);
 
             if (!string.IsNullOrEmpty(destinationDir))
@@ -713,31 +718,37 @@ public class DeploymentExecutor : IDeploymentExecutor
             // Build numbers reference:
             // Windows 10: 10240-19045 (approx), Windows 11: 22000+
             // Server 2016: 14393, Server 2019: 17763, Server 2022: 20348, Server 2025: 26100+
-            if (buildNumber >= 22000)
+            // Clients and servers share build numbers, so the product type tells them apart.
+            using var productOptions = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+                @"SYSTEM\CurrentControlSet\Control\ProductOptions");
+            var productType = productOptions?.GetValue("ProductType")?.ToString();
+            var isServer = productType == "ServerNT" || productType == "LanmanNT";
+
+            if (!isServer && buildNumber >= 22000)
             {
                 // Windows 11
                 flag |= (int)OsRequirement.Win11;
             }
-            else if (buildNumber >= 10240)
+            else if (!isServer && buildNumber >= 10240)
             {
                 // Windows 10
                 flag |= (int)OsRequirement.Win10;
             }
 
             // Windows Server detection
-            if (buildNumber == 14393) // Server 2016
+            if (isServer && buildNumber == 14393) // Server 2016
             {
                 flag |= (int)OsRequirement.WinServer2016;
             }
-            else if (buildNumber == 17763) // Server 2019
+            else if (isServer && buildNumber == 17763) // Server 2019
             {
                 flag |= (int)OsRequirement.WinServer2019;
             }
-            else if (buildNumber == 20348) // Server 2022
+            else if (isServer && buildNumber == 20348) // Server 2022
             {
                 flag |= (int)OsRequirement.WinServer2022;
             }
-            else if (buildNumber >= 26100) // Server 2025 (26100+)
+            else if (isServer && buildNumber >= 26100) // Server 2025 (26100+)
             {
                 flag |= (int)OsRequirement.WinServer2025;
             }

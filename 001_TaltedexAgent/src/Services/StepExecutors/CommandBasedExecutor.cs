@@ -47,15 +47,15 @@ public abstract class CommandBasedExecutor : IStepExecutor
             .WithStandardOutputPipe(PipeTarget.ToDelegate(line =>
             {
                 stdout.AppendLine(line);
-                // Every line goes to the callback as it arrives, before the process exits; false
-                // marks standard output.
-                context.ProgressCallback.Invoke(line, false);
+                // Every line goes to the callback as it arrives, before the process exits, and the
+                // next line waits for it; false marks standard output.
+                return context.ProgressCallback.Invoke(line, false);
             }))
             .WithStandardErrorPipe(PipeTarget.ToDelegate(line =>
             {
                 stderr.AppendLine(line);
                 // True marks the line as error output for the progress report.
-                context.ProgressCallback.Invoke(line, true);
+                return context.ProgressCallback.Invoke(line, true);
             }))
             .ExecuteAsync(cancellationToken);
 

@@ -1,3 +1,4 @@
+using CliWrap.Builders;
 using Taltedex.Agent.Models;
 using Microsoft.Extensions.Logging;
 
@@ -39,9 +40,9 @@ public class PowerShellExecutor : CommandBasedExecutor
         // For direct PowerShell commands
         else if (!string.IsNullOrEmpty(step.Command))
         {
-            // Command is wrapped in double quotes, so a double quote inside it ends the quoted
-            // text early. Step.Arguments is not used on this path.
-            arguments = $"-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command \"{step.Command}\"";
+            // Command is escaped as one argument, so a double quote inside it stays in the
+            // command. Step.Arguments is not used on this path.
+            arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command " + new ArgumentsBuilder().Add(step.Command).Build();
         }
         else
         {

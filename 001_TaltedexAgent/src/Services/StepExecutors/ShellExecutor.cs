@@ -1,3 +1,4 @@
+using CliWrap.Builders;
 using Taltedex.Agent.Models;
 using Microsoft.Extensions.Logging;
 
@@ -34,26 +35,23 @@ public class ShellExecutor : CommandBasedExecutor
             var quotedPath = filePath.Replace("'", "'\\''");
             // Make the script executable and run it with bash
             // Use single quotes to escape paths and avoid conflicts with string interpolation
-            var arguments = $"-c \"chmod +x '{quotedPath}' && '{quotedPath}'";
+            var arguments = $"chmod +x '{quotedPath}' && '{quotedPath}'";
             
             if (!string.IsNullOrEmpty(step.Arguments))
             {
                 arguments += " " + step.Arguments;
             }
             
-            // The closing double quote is added last so the appended Arguments land inside the
-            // same -c string as the script call.
-            arguments += "\"";
-
-            return ("/bin/bash", arguments);
+            // The script call and its Arguments go to bash as the one -c argument, escaped so
+            // that bash alone parses them.
+            return ("/bin/bash", new ArgumentsBuilder().Add("-c").Add(arguments).Build());
         }
 
         // Fallback to Command if FileName is not specified
         if (!string.IsNullOrEmpty(step.Command))
         {
-            // Command is wrapped in double quotes for -c without escaping, so any double quote
-            // inside it ends that string early.
-            return ("/bin/bash", $"-c \"{step.Command}\"");
+            // Command reaches bash unchanged as the one -c argument.
+            return ("/bin/bash", new ArgumentsBuilder().Add("-c").Add(step.Command).Build());
         }
 
         throw new InvalidOperationException("Shell step requires either FileName or Command");
