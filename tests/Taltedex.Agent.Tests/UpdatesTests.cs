@@ -95,12 +95,14 @@ public class UpdatesTests
     [Theory]
     [InlineData(true, "SHA-256 hash verification failed")]
     [InlineData(false, "Signature verification failed")]
-    public async Task Tampered_binary_or_bad_signature_is_refused_reported_and_removed(bool tamper, string reason)
+    [InlineData(null, "Signature verification failed")]
+    public async Task Tampered_binary_or_bad_or_missing_signature_is_refused_reported_and_removed(bool? tamper, string reason)
     {
         await using var h = await AgentHarness.StartAsync();
         var (binary, hash, text) = MakeBinary();
-        var update = Notification(hash, h.Server.SignWithCa(tamper ? text : text + " forged"), binary.Length);
-        if (tamper)
+        // null: the binary is intact but comes with no signature at all.
+        var update = Notification(hash, tamper is null ? "" : h.Server.SignWithCa(tamper == true ? text : text + " forged"), binary.Length);
+        if (tamper == true)
             binary[0] ^= 0xFF;
 
         await SendByChunksAsync(h, update, binary);

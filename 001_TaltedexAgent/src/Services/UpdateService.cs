@@ -287,7 +287,7 @@ Write-Host 'Finished copying new agent'
 
 Write-Host 'About to cleanup pending files...'
 Remove-Item -Path $sourcePath -Force -ErrorAction SilentlyContinue
-Remove-Item -Path (Split-Path $sourcePath -Parent) -Include 'expected_hash.txt' -Force -ErrorAction SilentlyContinue
+Remove-Item -Path (Join-Path (Split-Path $sourcePath -Parent) 'expected_hash.txt') -Force -ErrorAction SilentlyContinue
 Remove-Item -Path '{Quote(scriptPath)}' -Force -ErrorAction SilentlyContinue
 Write-Host 'Finished cleanup'
 
@@ -377,6 +377,8 @@ Stop-Transcript
             "Initializing binary receiver for update {UpdateId}: {TotalSize} bytes, {TotalChunks} chunks",
             updateId, totalSize, totalChunks);
 
+        // A transfer that never reached its last chunk still holds its file open.
+        _receiverStream?.Dispose();
         await CleanupPendingUpdateAsync();
 
         _pendingUpdatePath = Path.Combine(_updateDir, AgentExeName);
@@ -446,8 +448,8 @@ Stop-Transcript
     {
         if (string.IsNullOrEmpty(base64Signature))
         {
-            _logger.LogWarning("No signature provided for binary verification - falling back to hash-only");
-            return true;
+            _logger.LogError("No signature provided for binary verification");
+            return false;
         }
 
         try
