@@ -739,6 +739,9 @@ public partial class Worker : BackgroundService
                     // characters therefore keeps each piece within the limit. With 1 MiB that is
                     // 262,144 characters per piece.
                     var length = Math.Min(remaining.Length, maxBytes / 4);
+                    // A surrogate pair stays whole within one piece.
+                    if (length < remaining.Length && char.IsHighSurrogate(remaining[length - 1]))
+                        length--;
                     var piece = remaining.Substring(0, length);
                     // The loop trims one character at a time until the piece fits. It stops at one
                     // character so the outer loop always moves forward.

@@ -155,8 +155,9 @@ public class LogFileTailer : IDisposable
     }
   }
 
-  private async Task TailLoopAsync(CancellationToken ct)
+  private async Task TailLoopAsync(CancellationToken ct, bool fromStart = false)
   {
+    var rolledOver = false;
     try
     {
       var basePath = GetSerilogFilePath(_configuration);
@@ -175,8 +176,9 @@ public class LogFileTailer : IDisposable
       using var stream = new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
       using var reader = new StreamReader(stream);
 
-      // Seek to end — skip historical content
-      stream.Seek(0, SeekOrigin.End);
+      // Seek to end — skip historical content; a new day's file is read from its start
+      if (!fromStart)
+        stream.Seek(0, SeekOrigin.End);
 
       var batch = new List<AgentLogEntryMessage>(50);
 
@@ -209,7 +211,10 @@ public class LogFileTailer : IDisposable
           // Check for midnight rollover — if the date changed, stop reading so the
           // tailer restarts below and follows Serilog onto the new day's file.
           if (DateTime.Now.Date != currentDate)
+          {
+            rolledOver = true;
             break;
+          }
 
           await Task.Delay(200, ct);
         }
@@ -221,12 +226,14 @@ public class LogFileTailer : IDisposable
     }
     catch (Exception)
     {
-      // Non-fatal — log file tailer failure shouldn't affect agent operation
+      // Non-fatal — log file tailer failure shouldn't affect agent operation; the pause keeps a
+      // file that cannot be opened from restarting the loop without end.
+      await Task.Delay(1000, CancellationToken.None);
     }
 
     // Midnight rollover — if still enabled, restart for the new day's file
     if (_enabled && !ct.IsCancellationRequested)
-      _ = Task.Run(() => TailLoopAsync(ct), ct);
+      _ = Task.Run(() => TailLoopAsync(ct, rolledOver), ct);
   }
 
   private async Task SendBatchAsync(List<AgentLogEntryMessage> entries)
