@@ -76,24 +76,25 @@ public class CompletionCommand : Command<CompletionCommand.Settings>
 
         if (script == null)
         {
-            AnsiConsole.MarkupLine($"[red]Unknown shell:[/] {settings.Shell}");
+            AnsiConsole.MarkupLine($"[red]Unknown shell:[/] {Markup.Escape(settings.Shell)}");
             AnsiConsole.MarkupLine("[dim]Supported shells: powershell, bash, zsh[/]");
             return 1;
         }
 
-        // WriteLine is used instead of MarkupLine, because the scripts hold square brackets (for
-        // example "[[ $CURRENT -eq 4 ]]") that Spectre would parse as markup.
-        AnsiConsole.WriteLine(script);
+        // The script goes to the console's writer as it is: MarkupLine would parse its square
+        // brackets (for example "[[ $CURRENT -eq 4 ]]") as markup, and WriteLine would wrap its long
+        // lines at the console width, which is 80 columns when eval captures the output.
+        AnsiConsole.Profile.Out.Writer.WriteLine(script);
         return 0;
     }
 
     /// <summary>
-    /// The shell name is interpolated into markup unescaped, so a name with square brackets in it
-    /// would be read as markup.
+    /// The shell name is escaped before it goes into markup, so a name with square brackets in it
+    /// shows as typed.
     /// </summary>
     private void ShowInstallInstructions(string shell)
     {
-        AnsiConsole.MarkupLine($"[bold]Installation instructions for {shell}:[/]");
+        AnsiConsole.MarkupLine($"[bold]Installation instructions for {Markup.Escape(shell)}:[/]");
         AnsiConsole.WriteLine();
 
         switch (shell)
@@ -269,8 +270,8 @@ public class CompletionCommand : Command<CompletionCommand.Settings>
 
     /// <summary>
     /// zsh arrays start at 1, so $words[2] is the top-level command and $CURRENT 4 is the word
-    /// after "config set". The trailing call runs the function when the file is loaded through
-    /// eval.
+    /// after "config set". The trailing compdef binds the function to both command names when the
+    /// script is loaded through eval after compinit.
     /// </summary>
     private string GenerateZshCompletion()
     {
@@ -376,7 +377,7 @@ public class CompletionCommand : Command<CompletionCommand.Settings>
         sb.AppendLine("    esac");
         sb.AppendLine("}");
         sb.AppendLine();
-        sb.AppendLine("_hermescli");
+        sb.AppendLine("compdef _hermescli TaltedexCLI hermescli");
 
         return sb.ToString();
     }

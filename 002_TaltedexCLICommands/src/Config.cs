@@ -39,15 +39,22 @@ public class ConfigShowCommand : Command<ConfigShowCommand.Settings>
             var output = new Dictionary<string, object?>
             {
                 ["settings"] = currentSettings,
-                ["servers"] = servers
+                ["servers"] = servers.Select(s => new
+                {
+                    s.Name,
+                    s.Url,
+                    RegistrationToken = s.RegistrationToken?.Length > 10 ? $"{s.RegistrationToken[..5]}...{s.RegistrationToken[^5..]}" : s.RegistrationToken,
+                    s.Enabled
+                })
             };
-            // JSON output leaves loggingSettings out and lists server tokens unmasked, unlike the
-            // table view below.
-            AnsiConsole.WriteLine(JsonSerializer.Serialize(output, new JsonSerializerOptions { WriteIndented = true }));
+            // JSON output leaves loggingSettings out; server tokens are masked as in the table view
+            // below. It goes to the writer as it is, because WriteLine would wrap a line longer than
+            // the console width (80 columns through a pipe) inside its string.
+            AnsiConsole.Profile.Out.Writer.WriteLine(JsonSerializer.Serialize(output, new JsonSerializerOptions { WriteIndented = true }));
             return 0;
         }
 
-        AnsiConsole.MarkupLine($"[bold]Configuration[/] [dim]({path})[/]");
+        AnsiConsole.MarkupLine($"[bold]Configuration[/] [dim]({Markup.Escape(path)})[/]");
         AnsiConsole.WriteLine();
 
         var table = new Table()
@@ -60,9 +67,8 @@ public class ConfigShowCommand : Command<ConfigShowCommand.Settings>
         // show their default in dim text, and keys not listed there are never shown.
         foreach (var (key, (desc, defaultVal, _)) in ConfigService.ValidKeys)
         {
-            // The raw value goes into markup unescaped; a value holding square brackets would be
-            // parsed as markup.
-            var value = currentSettings.TryGetValue(key, out var v) ? v?.ToString() ?? "[dim]<null>[/]" : $"[dim]{defaultVal}[/]";
+            // The raw value is escaped, so a value holding square brackets shows as it is.
+            var value = currentSettings.TryGetValue(key, out var v) ? v?.ToString().EscapeMarkup() ?? "[dim]<null>[/]" : $"[dim]{defaultVal}[/]";
             // This compares against "False", the text bool.ToString gives, so it only matches a
             // value read as a boolean or stored in exactly that casing.
             if (key == "ValidateServerCertificate" && value == "False")
@@ -96,9 +102,9 @@ public class ConfigShowCommand : Command<ConfigShowCommand.Settings>
                 // 32-character token shows as 5 + "..." + 5. Tokens of 10 characters or fewer are
                 // printed in full.
                 var tokenDisplay = string.IsNullOrEmpty(server.RegistrationToken) ? "[dim]<empty>[/]" :
-                    server.RegistrationToken.Length > 10 ? $"{server.RegistrationToken[..5]}...{server.RegistrationToken[^5..]}" : server.RegistrationToken;
+                    Markup.Escape(server.RegistrationToken.Length > 10 ? $"{server.RegistrationToken[..5]}...{server.RegistrationToken[^5..]}" : server.RegistrationToken);
                 var enabledDisplay = server.Enabled ? "[green]Yes[/]" : "[yellow]No[/]";
-                serverTable.AddRow(server.Name, server.Url, tokenDisplay, enabledDisplay);
+                serverTable.AddRow(Markup.Escape(server.Name), Markup.Escape(server.Url), tokenDisplay, enabledDisplay);
             }
 
             AnsiConsole.Write(serverTable);
@@ -116,7 +122,7 @@ public class ConfigShowCommand : Command<ConfigShowCommand.Settings>
 
             foreach (var (key, value) in loggingSettings)
             {
-                logTable.AddRow(key, value?.ToString() ?? "[dim]<null>[/]");
+                logTable.AddRow(Markup.Escape(key), value?.ToString().EscapeMarkup() ?? "[dim]<null>[/]");
             }
 
             AnsiConsole.Write(logTable);
@@ -160,7 +166,7 @@ public class ConfigSetCommand : Command<ConfigSetCommand.Settings>
 
         if (!ConfigService.ValidKeys.ContainsKey(settings.Key))
         {
-            AnsiConsole.MarkupLine($"[red]Error:[/] Invalid key '{settings.Key}'.");
+            AnsiConsole.MarkupLine($"[red]Error:[/] Invalid key '{Markup.Escape(settings.Key)}'.");
             AnsiConsole.WriteLine();
             AnsiConsole.MarkupLine("[bold]Valid keys:[/]");
             foreach (var key in ConfigService.ValidKeys.Keys)
@@ -178,8 +184,8 @@ public class ConfigSetCommand : Command<ConfigSetCommand.Settings>
             ConfigService.SetValue(settings.Key, settings.Value);
 
             AnsiConsole.MarkupLine($"[green]Success![/] Updated [cyan]{settings.Key}[/]");
-            AnsiConsole.MarkupLine($"  Old value: [dim]{currentValue ?? "<not set>"}[/]");
-            AnsiConsole.MarkupLine($"  New value: [bold]{settings.Value}[/]");
+            AnsiConsole.MarkupLine($"  Old value: [dim]{Markup.Escape(currentValue?.ToString() ?? "<not set>")}[/]");
+            AnsiConsole.MarkupLine($"  New value: [bold]{Markup.Escape(settings.Value)}[/]");
 
             // The warning only checks the text "false" in any casing; the value itself is passed
             // to SetValue as given.
@@ -196,7 +202,7 @@ public class ConfigSetCommand : Command<ConfigSetCommand.Settings>
         }
         catch (Exception ex)
         {
-            AnsiConsole.MarkupLine($"[red]Error:[/] {ex.Message}");
+            AnsiConsole.MarkupLine($"[red]Error:[/] {Markup.Escape(ex.Message)}");
             return 1;
         }
     }
@@ -228,7 +234,7 @@ public class ConfigInitCommand : Command<ConfigInitCommand.Settings>
         // code; --force skips the prompt.
         if (File.Exists(targetPath) && !settings.Force)
         {
-            if (!AnsiConsole.Confirm($"[yellow]appsettings.json already exists at {targetPath}. Overwrite?[/]", false))
+            if (!AnsiConsole.Confirm($"[yellow]appsettings.json already exists at {Markup.Escape(targetPath)}. Overwrite?[/]", false))
             {
                 AnsiConsole.MarkupLine("[yellow]Cancelled.[/]");
                 return 0;
@@ -243,11 +249,11 @@ public class ConfigInitCommand : Command<ConfigInitCommand.Settings>
             try
             {
                 Directory.CreateDirectory(directory);
-                AnsiConsole.MarkupLine($"[dim]Created directory: {directory}[/]");
+                AnsiConsole.MarkupLine($"[dim]Created directory: {Markup.Escape(directory)}[/]");
             }
             catch (Exception ex)
             {
-                AnsiConsole.MarkupLine($"[red]Error:[/] Failed to create directory: {ex.Message}");
+                AnsiConsole.MarkupLine($"[red]Error:[/] Failed to create directory: {Markup.Escape(ex.Message)}");
                 return 1;
             }
         }
@@ -260,7 +266,7 @@ public class ConfigInitCommand : Command<ConfigInitCommand.Settings>
             File.WriteAllText(targetPath, defaultJson);
 
             AnsiConsole.MarkupLine("[green]Success![/] Created appsettings.json at:");
-            AnsiConsole.MarkupLine($"  [cyan]{targetPath}[/]");
+            AnsiConsole.MarkupLine($"  [cyan]{Markup.Escape(targetPath)}[/]");
             AnsiConsole.WriteLine();
             AnsiConsole.MarkupLine("[dim]Next steps:[/]");
             AnsiConsole.MarkupLine("[dim]  1. Add a server: TaltedexCLI config server add --name primary --url https://server.example:8444 --token your-token[/]");
@@ -270,7 +276,7 @@ public class ConfigInitCommand : Command<ConfigInitCommand.Settings>
         }
         catch (Exception ex)
         {
-            AnsiConsole.MarkupLine($"[red]Error:[/] {ex.Message}");
+            AnsiConsole.MarkupLine($"[red]Error:[/] {Markup.Escape(ex.Message)}");
             return 1;
         }
     }
@@ -322,7 +328,7 @@ public class ConfigResetCommand : Command<ConfigResetCommand.Settings>
         }
         catch (Exception ex)
         {
-            AnsiConsole.MarkupLine($"[red]Error:[/] {ex.Message}");
+            AnsiConsole.MarkupLine($"[red]Error:[/] {Markup.Escape(ex.Message)}");
             return 1;
         }
     }

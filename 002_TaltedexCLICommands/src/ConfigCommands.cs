@@ -47,8 +47,8 @@ public class ConfigCommands
                 if (ConfigService.ValidKeys.TryGetValue(key, out var props))
                 {
                     // A JSON null is shown as a dim "(default)" marker; the value text itself is
-                    // not escaped, so a string holding square brackets would be parsed as markup.
-                    var displayValue = value?.ToString() ?? "[dim](default)[/]";
+                    // escaped, so a string holding square brackets shows as it is.
+                    var displayValue = value?.ToString().EscapeMarkup() ?? "[dim](default)[/]";
                     table.AddRow($"[cyan]{key}[/]", displayValue, props.Description);
                 }
             }
@@ -61,7 +61,7 @@ public class ConfigCommands
             var defaultLevel = logConfig.ContainsKey("Default") ? logConfig["Default"]?.ToString() : "Information";
             
             AnsiConsole.WriteLine();
-            AnsiConsole.MarkupLine($"[grey]Log Level:[/] [aqua]{defaultLevel}[/] [grey](change with 'taltedex config log-level <Level>')[/]");
+            AnsiConsole.MarkupLine($"[grey]Log Level:[/] [aqua]{defaultLevel.EscapeMarkup()}[/] [grey](change with 'taltedex config log-level <Level>')[/]");
 
             var servers = ConfigService.ReadServers();
             AnsiConsole.WriteLine();
@@ -90,8 +90,7 @@ public class ConfigCommands
         }
         catch (Exception ex)
         {
-            // The exception message is printed without escaping, unlike the other commands.
-            AnsiConsole.MarkupLine($"[red]Error:[/] {ex.Message}");
+            AnsiConsole.MarkupLine($"[red]Error:[/] {Spectre.Console.Markup.Escape(ex.Message)}");
             return 1;
         }
     }
@@ -117,7 +116,7 @@ public class ConfigCommands
             return 1;
         }
 
-        AnsiConsole.MarkupLine($"[cyan]{Spectre.Console.Markup.Escape(key)}[/] = [green]{value}[/]");
+        AnsiConsole.MarkupLine($"[cyan]{Spectre.Console.Markup.Escape(key)}[/] = [green]{value.ToString().EscapeMarkup()}[/]");
         return 0;
     }
 
@@ -141,7 +140,7 @@ public class ConfigCommands
         }
 
         await AnsiConsole.Status()
-            .StartAsync($"Setting {key}...", async ctx =>
+            .StartAsync($"Setting {Spectre.Console.Markup.Escape(key)}...", async ctx =>
             {
                 await Task.Delay(100);
             });
@@ -226,7 +225,7 @@ public class ConfigCommands
         }
 
         await AnsiConsole.Status()
-            .StartAsync($"Adding server '{name}'...", async ctx =>
+            .StartAsync($"Adding server '{Spectre.Console.Markup.Escape(name)}'...", async ctx =>
             {
                 await Task.Delay(100);
             });
@@ -261,7 +260,7 @@ public class ConfigCommands
         }
 
         await AnsiConsole.Status()
-            .StartAsync($"Removing server '{name}'...", async ctx =>
+            .StartAsync($"Removing server '{Spectre.Console.Markup.Escape(name)}'...", async ctx =>
             {
                 await Task.Delay(100);
             });
@@ -293,7 +292,7 @@ public class ConfigCommands
         }
 
         await AnsiConsole.Status()
-            .StartAsync($"Enabling server '{name}'...", async ctx =>
+            .StartAsync($"Enabling server '{Spectre.Console.Markup.Escape(name)}'...", async ctx =>
             {
                 await Task.Delay(100);
             });
@@ -326,7 +325,7 @@ public class ConfigCommands
         }
 
         await AnsiConsole.Status()
-            .StartAsync($"Disabling server '{name}'...", async ctx =>
+            .StartAsync($"Disabling server '{Spectre.Console.Markup.Escape(name)}'...", async ctx =>
             {
                 await Task.Delay(100);
             });
@@ -355,11 +354,10 @@ public class ConfigCommands
             var config = ConfigService.ReadLoggingConfig();
             var currentLevel = config.ContainsKey("Default") ? config["Default"]?.ToString() : "Information";
             
-            AnsiConsole.MarkupLine($"[grey]Current log level:[/] [aqua]{currentLevel}[/]");
+            AnsiConsole.MarkupLine($"[grey]Current log level:[/] [aqua]{currentLevel.EscapeMarkup()}[/]");
             
-            // Count above one means some key other than Default exists, and those keys are the
-            // overrides; if Default is missing, one override alone also passes.
-            if (config.Count > 1)
+            // Every key other than Default is an override, so the list shows when any exists.
+            if (config.Keys.Any(k => k != "Default"))
             {
                 AnsiConsole.MarkupLine($"[grey]Overrides:[/]");
                 // Override keys carry an "Override:" prefix added by ReadLoggingConfig, and it is
@@ -367,7 +365,7 @@ public class ConfigCommands
                 foreach (var (key, value) in config.Where(c => c.Key.StartsWith("Override:")))
                 {
                     var overrideName = key.Replace("Override:", "");
-                    AnsiConsole.MarkupLine($"  [cyan]{Spectre.Console.Markup.Escape(overrideName)}[/]: [aqua]{value}[/]");
+                    AnsiConsole.MarkupLine($"  [cyan]{Spectre.Console.Markup.Escape(overrideName)}[/]: [aqua]{value?.ToString().EscapeMarkup()}[/]");
                 }
             }
             
@@ -439,7 +437,7 @@ public class ConfigCommands
         }
 
         await AnsiConsole.Status()
-            .StartAsync(remove ? $"Removing override for {ns}..." : $"Setting {ns} override to {level}...", async ctx =>
+            .StartAsync(remove ? $"Removing override for {Spectre.Console.Markup.Escape(ns)}..." : $"Setting {Spectre.Console.Markup.Escape(ns)} override to {level}...", async ctx =>
             {
                 await Task.Delay(100);
             });
@@ -495,7 +493,7 @@ public class ConfigCommands
             // The whole file is overwritten, including servers, tokens and log overrides, with no
             // backup.
             File.WriteAllText(appSettingsPath, config);
-            AnsiConsole.MarkupLine($"[green]OK[/] Configuration reset to defaults: {appSettingsPath}");
+            AnsiConsole.MarkupLine($"[green]OK[/] Configuration reset to defaults: {Spectre.Console.Markup.Escape(appSettingsPath)}");
 
             AnsiConsole.WriteLine();
             AnsiConsole.MarkupLine("[grey]Next steps:[/]");
@@ -506,7 +504,7 @@ public class ConfigCommands
         }
         catch (Exception ex)
         {
-            AnsiConsole.MarkupLine($"[red]Error:[/] {ex.Message}");
+            AnsiConsole.MarkupLine($"[red]Error:[/] {Spectre.Console.Markup.Escape(ex.Message)}");
             return 1;
         }
     }

@@ -43,7 +43,7 @@ public class DebugServiceCommand : Command<DebugServiceCommand.Settings>
             return status.Exists ? 0 : 1;
         }
 
-        AnsiConsole.MarkupLine($"[bold]Service Status:[/] {settings.ServiceName}");
+        AnsiConsole.MarkupLine($"[bold]Service Status:[/] {Markup.Escape(settings.ServiceName)}");
         AnsiConsole.WriteLine();
 
         var table = new Table()
@@ -79,9 +79,10 @@ public class DebugServiceCommand : Command<DebugServiceCommand.Settings>
 
         AnsiConsole.WriteLine();
         AnsiConsole.MarkupLine("[dim]Useful commands:[/]");
-        AnsiConsole.MarkupLine($"[dim]  Start service:  sc start {settings.ServiceName}[/]");
-        AnsiConsole.MarkupLine($"[dim]  Stop service:   sc stop {settings.ServiceName}[/]");
-        AnsiConsole.MarkupLine($"[dim]  Restart:        sc stop {settings.ServiceName} && sc start {settings.ServiceName}[/]");
+        var serviceName = Markup.Escape(settings.ServiceName);
+        AnsiConsole.MarkupLine($"[dim]  Start service:  sc start {serviceName}[/]");
+        AnsiConsole.MarkupLine($"[dim]  Stop service:   sc stop {serviceName}[/]");
+        AnsiConsole.MarkupLine($"[dim]  Restart:        sc stop {serviceName} && sc start {serviceName}[/]");
 
         return 0;
     }
@@ -127,7 +128,7 @@ public class DebugLogsCommand : Command<DebugLogsCommand.Settings>
         if (!Directory.Exists(logsPath))
         {
             AnsiConsole.MarkupLine("[yellow]Logs directory not found.[/]");
-            AnsiConsole.MarkupLine($"[dim]Expected at: {logsPath}[/]");
+            AnsiConsole.MarkupLine($"[dim]Expected at: {Markup.Escape(logsPath)}[/]");
             return 1;
         }
 
@@ -154,7 +155,7 @@ public class DebugLogsCommand : Command<DebugLogsCommand.Settings>
             return FollowLog(latestLog, settings);
         }
 
-        AnsiConsole.MarkupLine($"[bold]Recent Logs[/] [dim]({latestLog})[/]");
+        AnsiConsole.MarkupLine($"[bold]Recent Logs[/] [dim]({Markup.Escape(latestLog)})[/]");
         AnsiConsole.WriteLine();
 
         // Twice the requested count is read because filtering can drop lines; with 50 requested,
@@ -229,14 +230,14 @@ public class DebugLogsCommand : Command<DebugLogsCommand.Settings>
         }
         catch (Exception ex)
         {
-            AnsiConsole.MarkupLine($"[red]Error:[/] Failed to open editor: {ex.Message}");
+            AnsiConsole.MarkupLine($"[red]Error:[/] Failed to open editor: {Markup.Escape(ex.Message)}");
             return 1;
         }
     }
 
     private static int FollowLog(string logFile, Settings settings)
     {
-        AnsiConsole.MarkupLine($"[bold]Following Log[/] [dim]({logFile})[/]");
+        AnsiConsole.MarkupLine($"[bold]Following Log[/] [dim]({Markup.Escape(logFile)})[/]");
         AnsiConsole.MarkupLine("[dim]Press Ctrl+C to stop...[/]");
         AnsiConsole.WriteLine();
 
@@ -316,7 +317,7 @@ public class DebugLogsCommand : Command<DebugLogsCommand.Settings>
         }
         catch (Exception ex)
         {
-            AnsiConsole.MarkupLine($"[red]Error:[/] {ex.Message}");
+            AnsiConsole.MarkupLine($"[red]Error:[/] {Markup.Escape(ex.Message)}");
             return 1;
         }
         finally
@@ -351,25 +352,25 @@ public class DebugLogsCommand : Command<DebugLogsCommand.Settings>
 
     private static void DisplayLogLine(string line)
     {
-        // Tags are wrapped in colour markup before rendering; any other square brackets in the
-        // message are left as they are and may form invalid markup.
-        var displayLine = line
-            .Replace("[ERR]", "[red][ERR][/]")
-            .Replace("[FTL]", "[red][FTL][/]")
-            .Replace("[WRN]", "[yellow][WRN][/]")
-            .Replace("[INF]", "[green][INF][/]")
-            .Replace("[DBG]", "[dim][DBG][/]");
+        // The line is escaped, so its tags read "[[ERR]]" and so on, and those tags are then wrapped
+        // in colour markup; other square brackets in the message show as they are.
+        var displayLine = Markup.Escape(line)
+            .Replace("[[ERR]]", "[red][[ERR]][/]")
+            .Replace("[[FTL]]", "[red][[FTL]][/]")
+            .Replace("[[WRN]]", "[yellow][[WRN]][/]")
+            .Replace("[[INF]]", "[green][[INF]][/]")
+            .Replace("[[DBG]]", "[dim][[DBG]][/]");
 
         try
         {
-            // Log text is rendered as markup, so a line whose brackets are not valid markup throws
-            // here.
+            // Log text is rendered as markup; being escaped, its own brackets cannot break the
+            // parse.
             AnsiConsole.MarkupLine(displayLine);
         }
         catch
         {
             // The raw line, without colour, is written as plain text so that a line which cannot
-            // be parsed as markup still appears.
+            // be rendered still appears.
             AnsiConsole.WriteLine(line);
         }
     }
@@ -395,7 +396,7 @@ public class DebugPathsCommand : Command<DebugPathsCommand.Settings>
         {
             // IncludeFields is needed because the path entries are value tuples, whose items are
             // fields; without it each entry would serialize as an empty object.
-            AnsiConsole.WriteLine(JsonSerializer.Serialize(paths, new JsonSerializerOptions { WriteIndented = true, IncludeFields = true }));
+            AnsiConsole.Profile.Out.Writer.WriteLine(JsonSerializer.Serialize(paths, new JsonSerializerOptions { WriteIndented = true, IncludeFields = true }));
             return 0;
         }
 
@@ -411,8 +412,8 @@ public class DebugPathsCommand : Command<DebugPathsCommand.Settings>
         foreach (var (name, (value, exists)) in paths)
         {
             table.AddRow(
-                name,
-                $"[dim]{value}[/]",
+                Markup.Escape(name),
+                $"[dim]{Markup.Escape(value)}[/]",
                 exists ? "[green]Yes[/]" : "[red]No[/]"
             );
         }

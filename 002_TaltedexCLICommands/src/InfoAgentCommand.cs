@@ -66,7 +66,7 @@ public class InfoAgentCommand : Command<InfoAgentCommand.Settings>
                     ["daysUntilExpiry"] = s.DaysUntilExpiry
                 }).ToList()
             };
-            AnsiConsole.WriteLine(JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true }));
+            AnsiConsole.Profile.Out.Writer.WriteLine(JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true }));
             return 0;
         }
 
@@ -117,10 +117,10 @@ public class InfoAgentCommand : Command<InfoAgentCommand.Settings>
                         : $"[green]Valid[/] [dim](expires {s.CertificateExpires})[/]"
                     : s.CertificateExpires != null ? "[red]Expired[/]" : "[dim]N/A[/]";
 
-                // Only the URL is escaped because it is the value most likely to contain square
-                // brackets; the server name goes into the markup as it is.
+                // The server name and URL come from configuration and may contain square brackets,
+                // so both are escaped.
                 serverTable.AddRow(
-                    $"{enabled}{s.Name}",
+                    $"{enabled}{Markup.Escape(s.Name)}",
                     Markup.Escape(s.Url),
                     registered,
                     cert

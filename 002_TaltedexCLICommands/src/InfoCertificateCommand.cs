@@ -45,7 +45,7 @@ public class InfoCertificateCommand : Command<InfoCertificateCommand.Settings>
                 CA = caCert,
                 Servers = serverCerts.Select(s => new { s.Name, s.Url, s.Enabled, s.CertInfo })
             }, new JsonSerializerOptions { WriteIndented = true });
-            AnsiConsole.WriteLine(json);
+            AnsiConsole.Profile.Out.Writer.WriteLine(json);
             return 0;
         }
 
@@ -60,8 +60,8 @@ public class InfoCertificateCommand : Command<InfoCertificateCommand.Settings>
                 .AddColumn("Property")
                 .AddColumn("Value");
 
-            table.AddRow("Subject", serverCert.Subject);
-            table.AddRow("Issuer", serverCert.Issuer);
+            table.AddRow("Subject", Markup.Escape(serverCert.Subject));
+            table.AddRow("Issuer", Markup.Escape(serverCert.Issuer));
             table.AddRow("Thumbprint", $"[cyan]{serverCert.Thumbprint}[/]");
             table.AddRow("Serial Number", serverCert.SerialNumber);
             table.AddRow("Signature Algorithm", serverCert.SignatureAlgorithm);
@@ -76,7 +76,7 @@ public class InfoCertificateCommand : Command<InfoCertificateCommand.Settings>
                         ? $"[yellow]{serverCert.DaysUntilExpiry}[/]" 
                         : $"[green]{serverCert.DaysUntilExpiry}[/]");
             table.AddRow("Has Private Key", serverCert.HasPrivateKey ? "[green]Yes[/]" : "[red]No[/]");
-            table.AddRow("File Path", CertificateService.GetCertificatePath());
+            table.AddRow("File Path", Markup.Escape(CertificateService.GetCertificatePath()));
 
             AnsiConsole.Write(table);
         }
@@ -92,10 +92,10 @@ public class InfoCertificateCommand : Command<InfoCertificateCommand.Settings>
                 .AddColumn("Property")
                 .AddColumn("Value");
 
-            caTable.AddRow("Subject", caCert.Subject);
+            caTable.AddRow("Subject", Markup.Escape(caCert.Subject));
             caTable.AddRow("Thumbprint", $"[cyan]{caCert.Thumbprint}[/]");
             caTable.AddRow("Valid Until", caCert.NotAfter.ToString("yyyy/MM/dd HH:mm:ss"));
-            caTable.AddRow("File Path", CertificateService.GetCaCertificatePath());
+            caTable.AddRow("File Path", Markup.Escape(CertificateService.GetCaCertificatePath()));
 
             AnsiConsole.Write(caTable);
         }
@@ -128,8 +128,8 @@ public class InfoCertificateCommand : Command<InfoCertificateCommand.Settings>
                     .AddColumn("Property")
                     .AddColumn("Value");
 
-                table.AddRow("Subject", server.CertInfo.Subject);
-                table.AddRow("Issuer", server.CertInfo.Issuer);
+                table.AddRow("Subject", Markup.Escape(server.CertInfo.Subject));
+                table.AddRow("Issuer", Markup.Escape(server.CertInfo.Issuer));
                 table.AddRow("Thumbprint", $"[cyan]{server.CertInfo.Thumbprint}[/]");
                 table.AddRow("Valid From", server.CertInfo.NotBefore.ToString("yyyy/MM/dd HH:mm:ss"));
                 table.AddRow("Valid Until", server.CertInfo.NotAfter.ToString("yyyy/MM/dd HH:mm:ss"));
@@ -150,7 +150,7 @@ public class InfoCertificateCommand : Command<InfoCertificateCommand.Settings>
         {
             AnsiConsole.MarkupLine("[yellow]No certificates found.[/]");
             // Only the agent certificate path is suggested, even when servers are configured.
-            AnsiConsole.MarkupLine($"[dim]Expected at: {CertificateService.GetCertificatePath()}[/]");
+            AnsiConsole.MarkupLine($"[dim]Expected at: {Markup.Escape(CertificateService.GetCertificatePath())}[/]");
             return 1;
         }
 

@@ -25,7 +25,7 @@ public class InfoStateCommand : Command<InfoStateCommand.Settings>
         if (state == null)
         {
             AnsiConsole.MarkupLine("[yellow]No agent state found.[/]");
-            AnsiConsole.MarkupLine($"[dim]Expected at: {StateService.GetStatePath()}[/]");
+            AnsiConsole.MarkupLine($"[dim]Expected at: {StateService.GetStatePath().EscapeMarkup()}[/]");
             AnsiConsole.MarkupLine("[dim]The agent may not be registered yet.[/]");
             return 1;
         }
@@ -33,12 +33,12 @@ public class InfoStateCommand : Command<InfoStateCommand.Settings>
         if (settings.Json)
         {
             var json = JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true });
-            AnsiConsole.WriteLine(json);
+            AnsiConsole.Profile.Out.Writer.WriteLine(json);
             return 0;
         }
 
         AnsiConsole.MarkupLine("[bold]Agent State[/]");
-        AnsiConsole.MarkupLine($"[dim]({StateService.GetStatePath()})[/]");
+        AnsiConsole.MarkupLine($"[dim]({StateService.GetStatePath().EscapeMarkup()})[/]");
         AnsiConsole.WriteLine();
 
         var table = new Table()
@@ -81,7 +81,7 @@ public class InfoStateCommand : Command<InfoStateCommand.Settings>
                 .AddColumn("Value");
 
             foreach (var (key, value) in state.ServerConfig)
-                configTable.AddRow(key, value);
+                configTable.AddRow(Markup.Escape(key), Markup.Escape(value));
 
             AnsiConsole.Write(configTable);
         }

@@ -56,7 +56,7 @@ public class StatusCommand : Command<StatusCommand.Settings>
 
             // Null values such as a missing agentId or lastHeartbeat are written as JSON null; the
             // keys are not omitted.
-            AnsiConsole.WriteLine(System.Text.Json.JsonSerializer.Serialize(statusObj, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+            AnsiConsole.Profile.Out.Writer.WriteLine(System.Text.Json.JsonSerializer.Serialize(statusObj, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
             return 0;
         }
 
@@ -79,7 +79,7 @@ public class StatusCommand : Command<StatusCommand.Settings>
             var lastHeartbeat = FormatLastHeartbeat(state);
 
             table.AddRow(
-                server.Name,
+                Markup.Escape(server.Name),
                 $"[dim]{Markup.Escape(server.Url)}[/]",
                 statusMarkup,
                 certExpiry,

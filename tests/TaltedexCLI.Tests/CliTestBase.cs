@@ -30,7 +30,10 @@ public abstract class CliTestBase : IDisposable
         WriteSettings(("primary", true));
     }
 
-    protected static (int Code, string Output) Run(params string[] args)
+    protected static (int Code, string Output) Run(params string[] args) => RunAtWidth(250, args);
+
+    /// <summary>Runs the CLI on a console <paramref name="width"/> columns wide; a pipe gets 80.</summary>
+    protected static (int Code, string Output) RunAtWidth(int width, params string[] args)
     {
         var writer = new StringWriter();
         var console = AnsiConsole.Create(new AnsiConsoleSettings
@@ -40,7 +43,7 @@ public abstract class CliTestBase : IDisposable
             Interactive = InteractionSupport.No,
             Out = new AnsiConsoleOutput(writer),
         });
-        console.Profile.Width = 250;
+        console.Profile.Width = width;
         // Commands write to AnsiConsole.Console; Spectre's help and errors to the app's console.
         AnsiConsole.Console = console;
         var app = Program.CreateApp();

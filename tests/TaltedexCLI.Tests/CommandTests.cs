@@ -41,6 +41,12 @@ public class CommandTests : CliTestBase
         var unknown = Run("completion", "fish");
         Assert.Equal(1, unknown.Code);
         Assert.Contains("Unknown shell: fish", unknown.Output);
+
+        // eval "$(TaltedexCLI completion zsh)" reads it through a pipe: no line may be broken, and
+        // the function is bound, not run.
+        var zsh = RunAtWidth(80, "completion", "zsh").Output;
+        Assert.Equal(Run("completion", "zsh").Output, zsh);
+        Assert.EndsWith("compdef _hermescli TaltedexCLI hermescli", zsh.TrimEnd());
     }
 
     [Fact]
@@ -49,11 +55,22 @@ public class CommandTests : CliTestBase
         var shown = Run("config", "show");
         Assert.Contains(Path.Combine(Root, "appsettings.json"), shown.Output);
         Assert.Contains("token...56789", shown.Output);
+        var json = Run("config", "show", "--json").Output;
+        Assert.Contains("token...56789", json);
+        Assert.DoesNotContain("token-0123456789", json);
 
         File.Delete("appsettings.json");
         var missing = Run("config", "show");
         Assert.Equal(1, missing.Code);
         Assert.Contains("appsettings.json not found", missing.Output);
+    }
+
+    [Fact]
+    public void JsonOutput_KeepsLongLinesWholeThroughAPipe()
+    {
+        Run("config", "set", "DataPath", Path.Combine(Root, "agent data for the site in the east region"));
+        JsonNode.Parse(RunAtWidth(80, "config", "show", "--json").Output);
+        JsonNode.Parse(RunAtWidth(80, "debug", "paths", "--json").Output);
     }
 
     [Fact]
@@ -81,6 +98,7 @@ public class CommandTests : CliTestBase
         var target = Path.Combine(Root, "new", "appsettings.json");
         Assert.Equal(0, Run("config", "init", "--path", target).Code);
         Assert.Equal(TaltedexCLI.Services.ConfigService.GetDefaultAppSettings(), File.ReadAllText(target));
+        Assert.Contains("\"ValidateServerCertificate\": true", File.ReadAllText(target));
     }
 
     [Fact]
@@ -158,10 +176,11 @@ public class CommandTests : CliTestBase
         Assert.Contains(Path.Combine(DataPath, "Servers", "primary", "state.json"), missing.Output);
 
         var id = Guid.NewGuid();
-        WriteState("primary", new { AgentId = id, ServerConfig = new Dictionary<string, string> { ["HeartbeatIntervalSeconds"] = "15" } });
+        WriteState("primary", new { AgentId = id, ServerConfig = new Dictionary<string, string> { ["HeartbeatIntervalSeconds"] = "15", ["Tags"] = "[lab]" } });
         var output = Run("info", "state").Output;
         Assert.Contains(id.ToString(), output);
         Assert.Matches(@"HeartbeatIntervalSeconds\s+│ 15", output);
+        Assert.Matches(@"Tags\s+│ \[lab\]", output);
     }
 
     [Fact]

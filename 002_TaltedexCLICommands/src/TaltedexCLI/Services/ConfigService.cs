@@ -691,7 +691,7 @@ public static class ConfigService
                 "HeartbeatIntervalSeconds": 30,
                 "StatusUpdateIntervalSeconds": 60,
                 "DataPath": "",
-                "ValidateServerCertificate": false,
+                "ValidateServerCertificate": true,
                 "CertificateRenewalDays": 7,
                 "ConnectionTimeoutSeconds": 30,
                 "ReconnectDelaySeconds": 10,
