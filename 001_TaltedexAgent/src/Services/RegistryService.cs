@@ -66,7 +66,7 @@ public class RegistryService : IRegistryService
     {
         // Hive names match case-insensitively in long or short form. Anything else returns null,
         // which every public method reports as an unknown hive. Paths returned to callers keep the
-        // hive spelling the caller sent.
+        // hive spelling the caller sent, except in exports, which use the full name.
         return hiveName.ToUpperInvariant() switch
         {
             "HKEY_LOCAL_MACHINE" or "HKLM" => Registry.LocalMachine,
@@ -294,7 +294,7 @@ public class RegistryService : IRegistryService
             var values = new List<RegistryValueDto>();
             
             // Add default value first
-            var defaultValue = key.GetValue(null);
+            var defaultValue = key.GetValue(null, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
             var defaultKind = RegistryValueKind.String;
             // GetValueKind throws when the key has no default value, so the kind then stays
             // REG_SZ.
@@ -318,7 +318,9 @@ public class RegistryService : IRegistryService
                     
                 try
                 {
-                    var value = key.GetValue(valueName);
+                    // Read unexpanded, so REG_EXPAND_SZ data set back from the listing keeps its
+                    // %VAR% references.
+                    var value = key.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                     var kind = key.GetValueKind(valueName);
                     
                     values.Add(new RegistryValueDto
@@ -584,7 +586,8 @@ public class RegistryService : IRegistryService
             sb.AppendLine("Windows Registry Editor Version 5.00");
             sb.AppendLine();
             
-            ExportKey(sb, hiveName, keyPath, key, includeSubkeys);
+            // .reg section headers need the full hive name, whichever form the caller sent.
+            ExportKey(sb, hive.Name, keyPath, key, includeSubkeys);
             
             _logger.LogInformation("Successfully exported registry key: {Hive}\\{Path}", hiveName, keyPath);
             
@@ -638,7 +641,9 @@ public class RegistryService : IRegistryService
                         sb.AppendLine($"{escapedName}=dword:{Convert.ToInt32(value):x8}");
                         break;
                     case RegistryValueKind.QWord:
-                        sb.AppendLine($"{escapedName}=qword:{Convert.ToInt64(value):x16}");
+                        // .reg files have no qword prefix; REG_QWORD is hex(b) with its 8 bytes
+                        // little-endian.
+                        sb.AppendLine($"{escapedName}=hex(b):{BytesToHex(BitConverter.GetBytes(Convert.ToInt64(value)))}");
                         break;
                     case RegistryValueKind.Binary:
                         if (value is byte[] bytes)
