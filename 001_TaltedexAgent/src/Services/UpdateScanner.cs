@@ -195,7 +195,9 @@ public class UpdateScanner : IUpdateScanner
                 }
             }
 
-            // Move temp file to cache location
+            // Move temp file to cache location; the stream is closed first, since its FileShare.None
+            // handle makes the move fail.
+            await fileStream.DisposeAsync();
             File.Move(tempPath, _cabCachePath, overwrite: true);
             _logger.LogInformation("CAB file downloaded and cached successfully");
         }
@@ -359,15 +361,15 @@ public class UpdateScanner : IUpdateScanner
         // Extract MSRC severity
         try
         {
-            // A null severity becomes 0 and maps to "Unspecified", as does any value outside 1 to
-            // 4.
-            int severity = update.MsrcSeverity ?? 0;
+            // The update agent reports the severity as text. A null or empty severity maps to
+            // "Unspecified", as does any text other than these four.
+            string? severity = update.MsrcSeverity;
             dto.Severity = severity switch
             {
-                4 => "Critical",
-                3 => "Important",
-                2 => "Moderate",
-                1 => "Low",
+                "Critical" => "Critical",
+                "Important" => "Important",
+                "Moderate" => "Moderate",
+                "Low" => "Low",
                 _ => "Unspecified"
             };
         }
