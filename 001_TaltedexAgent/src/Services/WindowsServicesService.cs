@@ -156,12 +156,21 @@ public class WindowsServicesService : IWindowsServicesService
         {
             using var sc = new ServiceController(serviceName);
 
-            // A service that is already stopped, or cannot be stopped, is left alone and still
-            // reported as success with its current status.
+            // A service that is already stopped, or already stopping, is left alone and still
+            // reported as success with its current status. One that does not accept a stop is
+            // reported as a failure.
             if (sc.Status != ServiceControllerStatus.Stopped && sc.CanStop)
             {
                 sc.Stop();
                 sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(timeoutSeconds));
+            }
+            else if (sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending)
+            {
+                return Task.FromResult(new ServiceOperationResult
+                {
+                    Success = false,
+                    Error = "Service does not accept stop requests"
+                });
             }
 
             _logger.LogInformation("Service {ServiceName} stopped successfully. New status: {Status}",
@@ -373,8 +382,10 @@ public class WindowsServicesService : IWindowsServicesService
             using var searcher = new ManagementObjectSearcher(
                 "SELECT Name, StartMode FROM Win32_Service");
 
-            foreach (ManagementObject service in searcher.Get())
+            using var rows = searcher.Get();
+            foreach (ManagementObject service in rows)
             {
+                using var row = service;
                 var name = service["Name"]?.ToString();
                 var startMode = service["StartMode"]?.ToString();
 
@@ -405,8 +416,10 @@ public class WindowsServicesService : IWindowsServicesService
                 $"SELECT Description, PathName, StartName, StartMode, ProcessId, ServiceType " +
                 $"FROM Win32_Service WHERE Name = '{escapedName}'");
 
-            foreach (ManagementObject service in searcher.Get())
+            using var rows = searcher.Get();
+            foreach (ManagementObject service in rows)
             {
+                using var row = service;
                 details.Description = service["Description"]?.ToString();
                 details.PathToExecutable = service["PathName"]?.ToString();
                 details.LogOnAs = service["StartName"]?.ToString();
