@@ -465,12 +465,11 @@ public class InventoryCollector : IInventoryCollector
 
             try
             {
-                // OpenSubKey returns null for a missing key and does not throw. Mode is therefore
-                // "UEFI" whenever the read succeeds, and a missing key or value leaves
-                // SecureBootEnabled false.
+                // OpenSubKey returns null for a missing key and does not throw. A missing key means
+                // legacy BIOS, and a missing key or value leaves SecureBootEnabled false.
                 using var fwKey = Registry.LocalMachine.OpenSubKey(
                     @"SYSTEM\CurrentControlSet\Control\SecureBoot\State");
-                bootSec.SetupMode = "UEFI";
+                bootSec.SetupMode = fwKey != null ? "UEFI" : "BIOS";
                 // Only a stored value of exactly 1 counts as enabled.
                 bootSec.SecureBootEnabled = Convert.ToInt32(fwKey?.GetValue("UEFISecureBootEnabled") ?? 0) == 1;
             }
@@ -517,29 +516,34 @@ public class InventoryCollector : IInventoryCollector
     }
 
     /// <summary>
-    /// A restart counts as pending when any of the three registry paths can be opened. Errors on
-    /// one path are ignored and the next path is tried.
+    /// A restart counts as pending when either registry key can be opened or Session Manager holds
+    /// a PendingFileRenameOperations value. Errors on one path are ignored and the next is tried.
     /// </summary>
     private static bool CheckRestartPending()
     {
         string[] keysToCheck =
         {
             @"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending",
-            @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired",
-            @"SYSTEM\CurrentControlSet\Control\Session Manager\PendingFileRenameOperations"
+            @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired"
         };
 
         foreach (var keyPath in keysToCheck)
         {
             try
             {
-                // The last path is normally a value under Session Manager rather than a subkey, so
-                // opening it as a key finds it only if such a subkey exists.
                 using var key = Registry.LocalMachine.OpenSubKey(keyPath);
                 if (key != null) return true;
             }
             catch { }
         }
+
+        try
+        {
+            // Queued file renames are a value under Session Manager, not a subkey.
+            using var sessionManager = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager");
+            if (sessionManager?.GetValue("PendingFileRenameOperations") != null) return true;
+        }
+        catch { }
 
         return false;
     }
@@ -1246,13 +1250,13 @@ public class InventoryCollector : IInventoryCollector
     }
 
     /// <summary>
-    /// Parses with the current culture; a string that does not parse gives null rather than
-    /// throwing.
+    /// Parses with the invariant culture, since WMI gives hotfix dates month first (M/d/yyyy)
+    /// whatever the locale; a string that does not parse gives null rather than throwing.
     /// </summary>
     private DateTime? ParseWmiDate(string? dateStr)
     {
         if (string.IsNullOrEmpty(dateStr)) return null;
-        if (DateTime.TryParse(dateStr, out var dt)) return dt;
+        if (DateTime.TryParse(dateStr, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dt)) return dt;
         return null;
     }
 
