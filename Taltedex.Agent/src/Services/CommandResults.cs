@@ -24,24 +24,3 @@ public class CommandExecutionResult
     public DateTime StartedAt { get; set; }
     public DateTime CompletedAt { get; set; }
 }
-
-/// <summary>
-/// Named by the worker; command output is reported whole in <see cref="CommandExecutionResult"/>.
-/// </summary>
-public class CommandStreamResult
-{
-}
-
-/// <summary>
-/// Named by the worker; no command survives an agent restart.
-/// </summary>
-public class CommandRestartContext
-{
-}
-
-/// <summary>
-/// Named by the worker; commands take no reply from the server while they run.
-/// </summary>
-public class CommandResponseRequest
-{
-}
