@@ -281,13 +281,11 @@ public class StopServiceExecutor : ServiceExecutorBase
 
         _logger.LogInformation("Stopping service: {ServiceName}", serviceName);
         
-        var result = await StopServiceAsync(
+        return await StopServiceAsync(
             serviceName,
             context.Step.TimeoutSeconds,
             context.ProgressCallback,
             cancellationToken);
-
-        return result;
     }
 }
 
@@ -313,13 +311,11 @@ public class StartServiceExecutor : ServiceExecutorBase
 
         _logger.LogInformation("Starting service: {ServiceName}", serviceName);
         
-        var result = await StartServiceAsync(
+        return await StartServiceAsync(
             serviceName,
             context.Step.TimeoutSeconds,
             context.ProgressCallback,
             cancellationToken);
-
-        return result;
     }
 }
 
@@ -362,13 +358,11 @@ public class RestartServiceExecutor : ServiceExecutorBase
         await Task.Delay(1000, cancellationToken);
 
         // Start service (use remaining half of total timeout)
-        var result = await StartServiceAsync(
+        return await StartServiceAsync(
             serviceName,
             context.Step.TimeoutSeconds / 2,
             context.ProgressCallback,
             cancellationToken);
-
-        return result;
     }
 }
 
