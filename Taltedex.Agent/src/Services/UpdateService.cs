@@ -195,8 +195,8 @@ public class UpdateService : IUpdateService
 
         try
         {
-            var currentExePath = AppContext.BaseDirectory;
-            var targetPath = Path.Combine(currentExePath, AgentExeName);
+            var currentExeDir = AppContext.BaseDirectory;
+            var targetPath = Path.Combine(currentExeDir, AgentExeName);
             var logDir = Path.Combine(GetDataPath(), "Logs");
 
             Directory.CreateDirectory(logDir);
