@@ -16,7 +16,7 @@ public class StepExecutionContext
     
     /// <summary>
     /// Callback to send progress updates during step execution.
-    /// Parameters: (message, flushImmediately)
+    /// Parameters: (message, isError)
     /// Executors can use this to send incremental output to Core during long-running operations.
     /// </summary>
     public Func<string, bool, Task> ProgressCallback { get; set; } = (_, _) => Task.CompletedTask;
