@@ -10,7 +10,7 @@ public interface IInventoryCollector
     /// <summary>
     /// Yields each inventory module as it is collected; a module that fails is skipped.
     /// </summary>
-    IAsyncEnumerable<(string moduleName, object data)> CollectInventoryStreamingAsync(InventoryContext? module = null, CancellationToken cancellationToken = default);
+    IAsyncEnumerable<(string moduleName, object data)> CollectInventoryStreamingAsync(InventoryContext? context = null, CancellationToken cancellationToken = default);
 
     Task<InventoryDto> CollectFullInventoryAsync(CancellationToken cancellationToken = default);
 }

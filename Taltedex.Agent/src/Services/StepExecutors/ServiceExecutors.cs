@@ -415,7 +415,7 @@ public class TriggerInventoryExecutor : IStepExecutor
             var moduleCount = 0;
             
             // Collect inventory modules one at a time and send immediately via gRPC
-            await foreach (var (module, data) in _inventoryCollector.CollectInventoryStreamingAsync(module: null, cancellationToken: cancellationToken))
+            await foreach (var (module, data) in _inventoryCollector.CollectInventoryStreamingAsync(context: null, cancellationToken: cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 
