@@ -1213,7 +1213,7 @@ public class InventoryCollector : IInventoryCollector
         return agentInfo;
     }
 
-    // ── New collectors ────────────────────────────────────────────────
+    // ── Streaming-only collectors ───────────────────────────────────────────
 
     private List<WindowsUpdateDto> CollectWindowsUpdates()
     {
