@@ -246,14 +246,13 @@ public static class ConfigService
             throw new InvalidOperationException("No Servers array found in configuration.");
         }
 
-        var serversArray = serversNode;
         int? indexToRemove = null;
 
-        for (int i = 0; i < serversArray.Count; i++)
+        for (int i = 0; i < serversNode.Count; i++)
         {
             // Matching ignores case, and the loop stops at the first match, so a later duplicate
             // name would remain.
-            if (string.Equals(serversArray[i]?["Name"]?.GetValue<string>(), name, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(serversNode[i]?["Name"]?.GetValue<string>(), name, StringComparison.OrdinalIgnoreCase))
             {
                 indexToRemove = i;
                 break;
@@ -265,7 +264,7 @@ public static class ConfigService
             throw new InvalidOperationException($"Server '{name}' not found in configuration.");
         }
 
-        serversArray.RemoveAt(indexToRemove.Value);
+        serversNode.RemoveAt(indexToRemove.Value);
 
         var jsonOptions = new System.Text.Json.JsonSerializerOptions
         {
@@ -301,14 +300,13 @@ public static class ConfigService
             throw new InvalidOperationException("No Servers array found in configuration.");
         }
 
-        var serversArray = serversNode;
         JsonNode? serverToModify = null;
 
-        for (int i = 0; i < serversArray.Count; i++)
+        for (int i = 0; i < serversNode.Count; i++)
         {
-            if (string.Equals(serversArray[i]?["Name"]?.GetValue<string>(), name, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(serversNode[i]?["Name"]?.GetValue<string>(), name, StringComparison.OrdinalIgnoreCase))
             {
-                serverToModify = serversArray[i];
+                serverToModify = serversNode[i];
                 break;
             }
         }
