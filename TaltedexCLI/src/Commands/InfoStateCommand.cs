@@ -56,9 +56,9 @@ public class InfoStateCommand : Command<InfoStateCommand.Settings>
             // gives a negative age, which shows green.
             var age = DateTime.Now - state.LastHeartbeat.Value;
             // Over 5 minutes is red, over 1 minute is yellow, otherwise green.
-            var ageStr = age.TotalMinutes > 5 ? "red" : age.TotalMinutes > 1 ? "yellow" : "green";
+            var ageColor = age.TotalMinutes > 5 ? "red" : age.TotalMinutes > 1 ? "yellow" : "green";
             table.AddRow("Last Heartbeat", 
-                $"[{ageStr}]{state.LastHeartbeat.Value:yyyy/MM/dd HH:mm:ss}[/] [dim]({FormatTimeSpan(age)} ago)[/]");
+                $"[{ageColor}]{state.LastHeartbeat.Value:yyyy/MM/dd HH:mm:ss}[/] [dim]({FormatTimeSpan(age)} ago)[/]");
         }
         else
         {
