@@ -21,7 +21,7 @@ public class InfoCertificateCommand : Command<InfoCertificateCommand.Settings>
 
     public override int Execute(CommandContext context, Settings settings)
     {
-        var serverCert = CertificateService.GetCertificateInfo();
+        var agentCert = CertificateService.GetCertificateInfo();
         var caCert = CertificateService.GetCaCertificateInfo();
 
         var servers = ConfigService.ReadServers();
@@ -41,7 +41,7 @@ public class InfoCertificateCommand : Command<InfoCertificateCommand.Settings>
             // when nothing was found. Only the table path reports failure.
             var json = JsonSerializer.Serialize(new
             {
-                Agent = serverCert,
+                Agent = agentCert,
                 CA = caCert,
                 Servers = serverCerts.Select(s => new { s.Name, s.Url, s.Enabled, s.CertInfo })
             }, new JsonSerializerOptions { WriteIndented = true });
@@ -50,7 +50,7 @@ public class InfoCertificateCommand : Command<InfoCertificateCommand.Settings>
         }
 
         // Legacy agent certificate
-        if (serverCert != null)
+        if (agentCert != null)
         {
             AnsiConsole.MarkupLine("[bold]Agent Certificate[/] [dim](legacy)[/]");
             AnsiConsole.WriteLine();
@@ -60,22 +60,22 @@ public class InfoCertificateCommand : Command<InfoCertificateCommand.Settings>
                 .AddColumn("Property")
                 .AddColumn("Value");
 
-            table.AddRow("Subject", Markup.Escape(serverCert.Subject));
-            table.AddRow("Issuer", Markup.Escape(serverCert.Issuer));
-            table.AddRow("Thumbprint", $"[cyan]{serverCert.Thumbprint}[/]");
-            table.AddRow("Serial Number", serverCert.SerialNumber);
-            table.AddRow("Signature Algorithm", serverCert.SignatureAlgorithm);
-            table.AddRow("Valid From", serverCert.NotBefore.ToString("yyyy/MM/dd HH:mm:ss"));
-            table.AddRow("Valid Until", serverCert.NotAfter.ToString("yyyy/MM/dd HH:mm:ss"));
+            table.AddRow("Subject", Markup.Escape(agentCert.Subject));
+            table.AddRow("Issuer", Markup.Escape(agentCert.Issuer));
+            table.AddRow("Thumbprint", $"[cyan]{agentCert.Thumbprint}[/]");
+            table.AddRow("Serial Number", agentCert.SerialNumber);
+            table.AddRow("Signature Algorithm", agentCert.SignatureAlgorithm);
+            table.AddRow("Valid From", agentCert.NotBefore.ToString("yyyy/MM/dd HH:mm:ss"));
+            table.AddRow("Valid Until", agentCert.NotAfter.ToString("yyyy/MM/dd HH:mm:ss"));
             // Expired wins over the day count. A certificate with fewer than 7 days left shows
             // yellow, otherwise green.
             table.AddRow("Days Until Expiry", 
-                serverCert.IsExpired 
+                agentCert.IsExpired 
                     ? "[red]EXPIRED[/]" 
-                    : serverCert.DaysUntilExpiry < 7 
-                        ? $"[yellow]{serverCert.DaysUntilExpiry}[/]" 
-                        : $"[green]{serverCert.DaysUntilExpiry}[/]");
-            table.AddRow("Has Private Key", serverCert.HasPrivateKey ? "[green]Yes[/]" : "[red]No[/]");
+                    : agentCert.DaysUntilExpiry < 7 
+                        ? $"[yellow]{agentCert.DaysUntilExpiry}[/]" 
+                        : $"[green]{agentCert.DaysUntilExpiry}[/]");
+            table.AddRow("Has Private Key", agentCert.HasPrivateKey ? "[green]Yes[/]" : "[red]No[/]");
             table.AddRow("File Path", Markup.Escape(CertificateService.GetCertificatePath()));
 
             AnsiConsole.Write(table);
@@ -146,7 +146,7 @@ public class InfoCertificateCommand : Command<InfoCertificateCommand.Settings>
         }
 
         // Show message if nothing found at all
-        if (serverCert == null && serverCerts.All(s => s.CertInfo == null))
+        if (agentCert == null && serverCerts.All(s => s.CertInfo == null))
         {
             AnsiConsole.MarkupLine("[yellow]No certificates found.[/]");
             // Only the agent certificate path is suggested, even when servers are configured.
