@@ -2,6 +2,8 @@
 // Usage: TaltedexServer https://127.0.0.1:8444 <registration-token>
 // stdout: one protobuf JSON line per AgentMessage; stdin: one ServerMessage JSON line per message to send.
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Athena.Shared.Grpc;
 using Google.Protobuf;
 using TaltedexServer;
@@ -28,10 +30,16 @@ _ = Task.Run(async () =>
         try
         {
             var message = JsonParser.Default.Parse<ServerMessage>(line);
+            // An unsigned update is signed as the server signs it: PKCS#1 over the SHA-256 given, with the CA key.
+            if (message.AgentUpdate is { Signature: "" } update)
+            {
+                using var rsa = server.CaCertificate.GetRSAPrivateKey()!;
+                update.Signature = Convert.ToBase64String(rsa.SignHash(Convert.FromHexString(update.Sha256Hash), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            }
             var sent = await server.SendAsync(message);
             Console.Error.WriteLine($"[stand-in] sent {message.PayloadCase} {message.MessageId} to {sent} agent(s)");
         }
-        catch (Exception ex) when (ex is InvalidProtocolBufferException or IOException)
+        catch (Exception ex) when (ex is InvalidProtocolBufferException or IOException or FormatException or CryptographicException)
         {
             Console.Error.WriteLine($"[stand-in] skipped malformed line: {ex.Message}");
         }
